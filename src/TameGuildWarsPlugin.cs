@@ -3,7 +3,6 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using Guilds.API;
 using BepInEx.Logging;
 using HarmonyLib;
 using JetBrains.Annotations;

@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using Special;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -391,8 +391,8 @@ namespace TameGuildWars
         [HarmonyPatch(typeof(Character), "OnDeath")]
         public static void OnDeathPostfix(Character __instance)
         {
-            TameGuildWarsPlugin.DeathAnnouncementMode configDeathNotifications = TameGuildWarsPlugin.ConfigDeathNotifications.Value;
-            if (configDeathNotifications == TameGuildWarsPlugin.DeathAnnouncementMode.Disabled)
+            TameGuildWarsPlugin.Toggle configDeathNotifications = TameGuildWarsPlugin.ConfigDeathNotifications.Value;
+            if (configDeathNotifications == TameGuildWarsPlugin.Toggle.Off)
             {
                 return;
             }

@@ -24,9 +24,11 @@ namespace TameGuildWars
 
                 if (args.Length >= 3)
                 {
-                    // A radius that does not parse leaves TryParse's 0, so only mobs at the
-                    // player's exact spot get the order.
-                    float.TryParse(args.Args[2], out radius);
+                    // A radius that does not parse keeps the default of 20.
+                    if (!float.TryParse(args.Args[2], out radius))
+                    {
+                        radius = 20f;
+                    }
                 }
 
                 Player player = Player.m_localPlayer;

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using JetBrains.Annotations;
@@ -5,6 +8,83 @@ using JetBrains.Annotations;
 namespace ServerSync;
 
 #nullable enable
+[PublicAPI]
+public class ConfigSync
+{
+	public readonly string Name;
+	public string? DisplayName;
+	public string? CurrentVersion;
+	public string? MinimumRequiredVersion;
+
+	public bool IsSourceOfTruth { get; private set; } = true;
+
+	private readonly HashSet<OwnConfigEntryBase> allConfigs = new();
+	private readonly HashSet<CustomSyncedValueBase> allCustomValues = new();
+
+	public ConfigSync(string name)
+	{
+		Name = name;
+	}
+
+	public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+	{
+		if (allConfigs.FirstOrDefault(c => c.BaseConfig == configEntry) is SyncedConfigEntry<T> syncedEntry)
+		{
+			return syncedEntry;
+		}
+
+		syncedEntry = new SyncedConfigEntry<T>(configEntry);
+		allConfigs.Add(syncedEntry);
+		return syncedEntry;
+	}
+
+	internal void AddCustomValue(CustomSyncedValueBase customValue)
+	{
+		if (allCustomValues.Any(value => value.Identifier == customValue.Identifier))
+		{
+			throw new InvalidOperationException("Duplicate custom synced value identifier " + customValue.Identifier);
+		}
+
+		allCustomValues.Add(customValue);
+	}
+}
+
+[PublicAPI]
+public abstract class CustomSyncedValueBase
+{
+	public object? LocalBaseValue;
+
+	public readonly string Identifier;
+	public readonly Type Type;
+	public readonly int Priority;
+
+	private readonly ConfigSync configSync;
+	private object? boxedValue;
+
+	protected bool localIsOwner => configSync.IsSourceOfTruth;
+
+	public event Action? ValueChanged;
+
+	public object? BoxedValue
+	{
+		get => boxedValue;
+		set
+		{
+			boxedValue = value;
+			ValueChanged?.Invoke();
+		}
+	}
+
+	protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
+	{
+		this.configSync = configSync;
+		Identifier = identifier;
+		Type = type;
+		Priority = priority;
+		configSync.AddCustomValue(this);
+	}
+}
+
 [PublicAPI]
 public abstract class OwnConfigEntryBase
 {

@@ -1,0 +1,82 @@
+// Stand-in for the Guilds mod (a hard dependency of the plugin): a plugin with GUID
+// org.bepinex.plugins.guilds, a registry of guilds and their members, and the API calls that the
+// plugin makes. AddPlayerToGuild is the stand-in call with which the host puts a player in a guild.
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx;
+using UnityEngine;
+
+namespace Guilds
+{
+    [BepInPlugin("org.bepinex.plugins.guilds", "Guilds", "1.0.0")]
+    public class GuildsPlugin : BaseUnityPlugin
+    {
+        internal static GuildsPlugin instance;
+
+        private void Awake() => instance = this;
+    }
+
+    public struct PlayerReference
+    {
+        public string id;
+        public string name;
+
+        public static PlayerReference fromPlayer(Player player) => new() { id = player.GetPlayerID().ToString(), name = player.GetPlayerName() };
+
+        public static PlayerReference fromPlayerInfo(ZNet.PlayerInfo playerInfo) => new() { id = playerInfo.m_playerID.ToString(), name = playerInfo.m_name };
+
+        public override string ToString() => $"{name} ({id})";
+    }
+
+    public class Guild
+    {
+        public string Name = "";
+        public readonly List<PlayerReference> Members = new();
+        internal Sprite Icon;
+    }
+
+    public static class API
+    {
+        private static readonly List<Guild> s_guilds = new();
+
+        public static bool IsLoaded() => GuildsPlugin.instance != null;
+
+        public static List<Guild> GetGuilds() => s_guilds;
+
+        public static Guild GetGuild(string name) => s_guilds.FirstOrDefault(g => g.Name == name);
+
+        public static Guild GetPlayerGuild(Player player) => GetPlayerGuild(PlayerReference.fromPlayer(player));
+
+        public static Guild GetPlayerGuild(PlayerReference player) => s_guilds.FirstOrDefault(g => g.Members.Any(m => m.id == player.id && m.name == player.name));
+
+        public static Sprite GetGuildIcon(Guild guild) => guild.Icon ??= new Sprite { name = guild.Name + " icon" };
+
+        public static void AddPlayerToGuild(PlayerReference player, string guildName)
+        {
+            RemovePlayerFromGuild(player);
+            if (string.IsNullOrEmpty(guildName))
+            {
+                return;
+            }
+
+            Guild guild = GetGuild(guildName);
+            if (guild == null)
+            {
+                guild = new Guild { Name = guildName };
+                s_guilds.Add(guild);
+            }
+
+            guild.Members.Add(player);
+        }
+
+        public static void RemovePlayerFromGuild(PlayerReference player)
+        {
+            foreach (Guild guild in s_guilds)
+            {
+                guild.Members.RemoveAll(m => m.id == player.id && m.name == player.name);
+            }
+
+            s_guilds.RemoveAll(g => g.Members.Count == 0);
+        }
+    }
+}

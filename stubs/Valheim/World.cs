@@ -1,0 +1,99 @@
+// Stand-in for the rest of the game world that the plugin reaches: ZNetScene (prefabs by name),
+// Localization, ZoneSystem (flat ground), PrivateArea (wards), Aoe and EnemyHud.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        m_prefabs.AddRange(GameContent.Prefabs);
+    }
+
+    public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p.name == name);
+}
+
+public class Localization
+{
+    private static Localization s_instance;
+    private readonly Dictionary<string, string> m_translations = new();
+
+    public static Localization instance => s_instance ??= new Localization();
+
+    public void AddWord(string key, string value) => m_translations[key.TrimStart('$')] = value;
+
+    public string Localize(string text) =>
+        Regex.Replace(text ?? "", @"\$([\w\.]+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+
+    private void Awake() => instance = this;
+
+    public bool GetSolidHeight(Vector3 p, out float height)
+    {
+        height = 0f;
+        return true;
+    }
+}
+
+public class PrivateArea : MonoBehaviour
+{
+    public static List<PrivateArea> m_allAreas = new();
+
+    public float m_radius = 32f;
+    public bool m_enabled = true;
+
+    private void Awake() => m_allAreas.Add(this);
+
+    private void OnDestroy() => m_allAreas.Remove(this);
+
+    public bool IsEnabled() => m_enabled;
+}
+
+public class Aoe : MonoBehaviour
+{
+    public float m_radius = 4f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnHit(Collider collider, Vector3 hitPoint)
+    {
+    }
+}
+
+public class EnemyHud : MonoBehaviour
+{
+    public class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+    }
+
+    public static EnemyHud instance;
+
+    private readonly Dictionary<Character, HudData> m_huds = new();
+
+    private void Awake() => instance = this;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ShowHud(Character c, bool isMount)
+    {
+        if (!m_huds.ContainsKey(c))
+        {
+            GameObject gui = new("EnemyHud(Clone)");
+            gui.transform.SetParent(transform, false);
+            m_huds[c] = new HudData { m_character = c, m_gui = gui };
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Example;
+using TameGuildWars;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>The one world that the in-process tests share: loaded once as the example loads it.</summary>
+public static class GameWorld
+{
+    private sealed class Recorder : TextWriter
+    {
+        public readonly List<string> Lines = new();
+        private readonly StringBuilder m_line = new();
+
+        public override Encoding Encoding => Encoding.UTF8;
+
+        public override void Write(char value)
+        {
+            lock (Lines)
+            {
+                if (value == '\n')
+                {
+                    Lines.Add(m_line.ToString().TrimEnd('\r'));
+                    m_line.Clear();
+                }
+                else
+                {
+                    m_line.Append(value);
+                }
+            }
+        }
+    }
+
+    private static readonly Recorder Output = new();
+
+    public static readonly string Dir = Path.Combine(Path.GetTempPath(), "tgw-tests-" + Environment.ProcessId);
+
+    public static string ConfigDir => Path.Combine(Dir, "BepInEx", "config");
+
+    public static readonly Player Local;
+
+    static GameWorld()
+    {
+        Console.SetOut(Output);
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(Path.Combine(ConfigDir, "TameGuildWarsAllies.txt"), "tgw_ally_wolves_ravens\n");
+        Local = Host.Start("PlayerA", "Wolves", Dir);
+        Tick(1f);
+    }
+
+    public static void Tick(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += Host.TickSeconds)
+        {
+            Engine.Tick(Host.TickSeconds);
+        }
+    }
+
+    /// <summary>Types a console line and returns what was printed while it ran.</summary>
+    public static List<string> Type(string line)
+    {
+        int mark = Output.Lines.Count;
+        Host.Type(line);
+        return Output.Lines.Skip(mark).ToList();
+    }
+
+    public static List<string> Printed(Action action)
+    {
+        int mark = Output.Lines.Count;
+        action();
+        return Output.Lines.Skip(mark).ToList();
+    }
+
+    /// <summary>Spawns and tames a Wolf through the console, as a player does, at the given offset.</summary>
+    public static TamedGuildMob SpawnTamedWolf(Vector3 offset)
+    {
+        Type("spawn Wolf");
+        Character wolf = Character.GetAllCharacters().Last(c => c.name.StartsWith("Wolf"));
+        Type("tame");
+        wolf.transform.position = Local.transform.position + offset;
+        return wolf.GetComponent<TamedGuildMob>();
+    }
+
+    public static void Clear()
+    {
+        foreach (Character character in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList())
+        {
+            UnityEngine.Object.Destroy(character.gameObject);
+        }
+    }
+}
