@@ -89,11 +89,55 @@ public static class GameWorld
         return wolf.GetComponent<TamedGuildMob>();
     }
 
+    public static Player AddPlayer(string name, string guild, Vector3 position)
+    {
+        Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity).GetComponent<Player>();
+        player.m_playerName = name;
+        player.m_playerID = Host.PlayerIdFor(name);
+        SetGuild(player, guild);
+        return player;
+    }
+
+    public static void SetGuild(Player player, string guild)
+    {
+        Guilds.API.AddPlayerToGuild(Guilds.PlayerReference.fromPlayer(player), guild);
+        GuildUtils.InvalidatePlayerGuildCache();
+    }
+
+    /// <summary>Runs an action with another player as the local one, and returns what was printed.</summary>
+    public static List<string> As(Player player, Action action)
+    {
+        Player.m_localPlayer = player;
+        try
+        {
+            return Printed(action);
+        }
+        finally
+        {
+            Player.m_localPlayer = Local;
+        }
+    }
+
+    /// <summary>A Wolf that the game tames beside the given player.</summary>
+    public static TamedGuildMob WolfTamedBy(Player tamer)
+    {
+        GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), tamer.transform.position + new Vector3(1f, 0f, 0f), Quaternion.identity);
+        wolf.GetComponent<Tameable>().Tame();
+        return wolf.GetComponent<TamedGuildMob>();
+    }
+
+    /// <summary>Removes every creature and every player but the local one, and resets the settings the tests change.</summary>
     public static void Clear()
     {
-        foreach (Character character in Character.GetAllCharacters().Where(c => !c.IsPlayer()).ToList())
+        foreach (Character character in Character.GetAllCharacters().Where(c => c != Local).ToList())
         {
             UnityEngine.Object.Destroy(character.gameObject);
         }
+
+        Input.ReleaseAll();
+        SetGuild(Local, "Wolves");
+        Local.transform.position = Vector3.zero;
+        Local.m_noPlacementCost = false;
+        TameGuildWarsPlugin.ConfigMobActionLogging.Value = TameGuildWarsPlugin.Toggle.Off;
     }
 }

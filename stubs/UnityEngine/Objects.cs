@@ -144,6 +144,8 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
+        public static GameObject Find(string name) => Engine.s_objects.FirstOrDefault(o => o.m_live && o.name == name);
+
         public GameObject gameObject => this;
 
         public bool activeSelf => m_active;

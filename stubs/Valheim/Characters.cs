@@ -93,7 +93,7 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_currentHealth <= 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual string GetHoverText() => "";
+    public virtual string GetHoverText() => Localization.instance.Localize(m_name);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
@@ -236,11 +236,17 @@ public class Player : Humanoid
 
     public bool InGhostMode() => m_ghostMode;
 
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (this == m_localPlayer)
         {
-            Engine.Print($"[{type}] {msg}");
+            Engine.Print($"[{type}] {Localization.instance.Localize(msg)}");
         }
     }
 }

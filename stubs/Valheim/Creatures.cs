@@ -169,7 +169,7 @@ public class Tameable : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
-        string name = Localization.instance.Localize(m_character.GetHoverName());
+        string name = Localization.instance.Localize(m_character.m_name);
         return m_character.IsTamed() ? name + "\n( Tame, Happy )\n[<color=yellow><b>E</b></color>] Pet" : name + "\n( Wild )";
     }
 

@@ -17,6 +17,7 @@ public static class GameContent
     private static List<GameObject> Build()
     {
         List<GameObject> prefabs = new() { GameObject.CreatePrefab("Player", typeof(ZNetView), typeof(Player), typeof(Collider)) };
+        prefabs[0].GetComponent<Player>().m_name = "Human";
         foreach (string item in VanillaItems)
         {
             GameObject prefab = GameObject.CreatePrefab(item, typeof(ZNetView), typeof(ItemDrop));
@@ -30,7 +31,13 @@ public static class GameContent
         GameObject cub = Creature("Wolf_cub", "Wolf cub", 20f, typeof(Growup));
         cub.GetComponent<Growup>().m_grownPrefab = wolf;
         wolf.GetComponent<Procreation>().m_offspring = cub;
+        GameObject petEffect = GameObject.CreatePrefab("fx_pet");
+        wolf.GetComponent<Tameable>().m_petEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = petEffect } };
+        GameObject skeleton = Creature("Skeleton_Friendly", "Skeleton", 40f);
+        skeleton.GetComponent<Character>().m_tamed = true;
         prefabs.Add(wolf);
+        prefabs.Add(skeleton);
+        prefabs.Add(petEffect);
         prefabs.Add(cub);
         prefabs.Add(Station("piece_workbench", "Workbench"));
         prefabs.Add(Station("piece_magetable", "Galdr table"));
