@@ -139,5 +139,6 @@ public static class GameWorld
         Local.transform.position = Vector3.zero;
         Local.m_noPlacementCost = false;
         TameGuildWarsPlugin.ConfigMobActionLogging.Value = TameGuildWarsPlugin.Toggle.Off;
+        TameGuildWarsPlugin.ConfigObedienceDecayRate.Value = 0.1f;
     }
 }
