@@ -1066,6 +1066,7 @@ namespace TameGuildWars {
             // Stance enforcement runs once every 2 seconds of summed dt. The loaded-area refresh
             // above runs on every call, because it returns early after its first success.
             if (_stanceUpdateTimer < 2f) return;
+            float elapsedSinceLastUpdate = _stanceUpdateTimer;
             _stanceUpdateTimer = 0f;
 
             // --- Disposition Enforcement ---
@@ -1125,12 +1126,10 @@ namespace TameGuildWars {
                     
                     // Check if we are overdue for a patrol point (not moving) or reached the old point
                     float distToOldPoint = Vector3.Distance(transform.position, _currentWardPatrolPoint);
-                    _wardPatrolStuckTimer += dt;
+                    _wardPatrolStuckTimer += elapsedSinceLastUpdate;
 
                     // A new patrol point is picked when none exists yet, when the mob is within 6
-                    // units of the old one, or after about 20 seconds without reaching it. The
-                    // timer grows by the frame dt given on each 2 second stance update, so with a
-                    // normal dt it takes far longer than 20 real seconds.
+                    // units of the old one, or after about 20 seconds without reaching it.
                     if (_currentWardPatrolPoint == Vector3.zero || distToOldPoint < 6f || _wardPatrolStuckTimer > 20f) {
                         _wardPatrolStuckTimer = 0f;
 

@@ -134,7 +134,15 @@ public static class GameWorld
             UnityEngine.Object.Destroy(character.gameObject);
         }
 
+        foreach (PrivateArea ward in PrivateArea.m_allAreas.ToList())
+        {
+            UnityEngine.Object.Destroy(ward.gameObject);
+        }
+
         Input.ReleaseAll();
+        Local.EquipItem(null);
+        TameGuildWarsPlugin.ConfigAlarmDurationSeconds.Value = 30f;
+        TameGuildWarsPlugin.ConfigGuardLeashDistance.Value = 125f;
         SetGuild(Local, "Wolves");
         Local.transform.position = Vector3.zero;
         Local.m_noPlacementCost = false;

@@ -33,7 +33,7 @@ public class ItemDrop : MonoBehaviour
         public string m_description = "";
         public bool m_tamedOnly;
         public bool m_useDurability = true;
-        public Attack m_attack;
+        public Attack m_attack = new();
         public EffectList m_startEffect = new();
         public EffectList m_holdStartEffect = new();
         public EffectList m_triggerEffect = new();
