@@ -148,5 +148,23 @@ public static class GameWorld
         Local.m_noPlacementCost = false;
         TameGuildWarsPlugin.ConfigMobActionLogging.Value = TameGuildWarsPlugin.Toggle.Off;
         TameGuildWarsPlugin.ConfigObedienceDecayRate.Value = 0.1f;
+        TameGuildWarsPlugin.ConfigHostileToNeutrals.Value = TameGuildWarsPlugin.Toggle.On;
+        TameGuildWarsPlugin.ConfigDeathNotifications.Value = TameGuildWarsPlugin.Toggle.On;
+        TameGuildWarsPlugin.ConfigAllowBossConfusion.Value = TameGuildWarsPlugin.Toggle.Off;
+        SetAllies("tgw_ally_wolves_ravens");
     }
+
+    /// <summary>Writes the allies file and its synced value as the server holds them.</summary>
+    public static void SetAllies(params string[] keys)
+    {
+        File.WriteAllLines(Path.Combine(ConfigDir, "TameGuildWarsAllies.txt"), keys);
+        TameGuildWarsPlugin.SyncedAllies.Value = string.Join("\n", keys);
+    }
+
+    public static HitData Hit(Character target, Character attacker, float damage)
+    {
+        HitData hit = new() { m_damage = damage };
+        hit.SetAttacker(attacker);
+        target.Damage(hit);
+        return hit;    }
 }

@@ -12,8 +12,41 @@ namespace Guilds
     public class GuildsPlugin : BaseUnityPlugin
     {
         internal static GuildsPlugin instance;
+        private ZRoutedRpc m_registeredWith;
 
-        private void Awake() => instance = this;
+        private void Awake()
+        {
+            instance = this;
+            new Terminal.ConsoleCommand("g", "[text] - sends a message to your guild", args =>
+            {
+                Guild guild = Player.m_localPlayer != null ? API.GetPlayerGuild(Player.m_localPlayer) : null;
+                if (guild == null)
+                {
+                    args.Context.AddString("You are not in a guild.");
+                    return;
+                }
+
+                ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Guilds GuildChat", guild.Name, Player.m_localPlayer.GetPlayerName(),
+                    args.FullLine.Substring(args.Args[0].Length).Trim());
+            });
+        }
+
+        private void Update()
+        {
+            if (ZRoutedRpc.instance != null && m_registeredWith != ZRoutedRpc.instance)
+            {
+                m_registeredWith = ZRoutedRpc.instance;
+                m_registeredWith.Register<string, string, string>("Guilds GuildChat", RPC_GuildChat);
+            }
+        }
+
+        private static void RPC_GuildChat(long sender, string guildName, string playerName, string text)
+        {
+            if (Player.m_localPlayer != null && API.GetPlayerGuild(Player.m_localPlayer)?.Name == guildName)
+            {
+                Engine.Print($"[Guild] <{guildName}> {playerName}: {text}");
+            }
+        }
     }
 
     public struct PlayerReference

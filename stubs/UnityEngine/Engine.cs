@@ -21,6 +21,7 @@ namespace UnityEngine
 
         internal static readonly List<GameObject> s_objects = new();
         internal static readonly List<Invocation> s_invokes = new();
+        internal static readonly List<(Object Target, float Due)> s_pendingDestroy = new();
         private static readonly object s_printLock = new();
 
         /// <summary>Work that other threads hand to the main thread; drained once a tick.</summary>
@@ -53,6 +54,12 @@ namespace UnityEngine
 
             GUI.EndFrame();
             Input.EndFrame();
+            foreach (var pending in s_pendingDestroy.Where(p => p.Due <= Time.time).ToList())
+            {
+                s_pendingDestroy.Remove(pending);
+                Object.Destroy(pending.Target);
+            }
+
             while (MainThreadQueue.TryDequeue(out Action action))
             {
                 Guard(action);

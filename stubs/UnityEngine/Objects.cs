@@ -59,6 +59,9 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Engine.s_objects.Where(o => o.m_live).SelectMany(o => o.m_components).OfType<T>().Where(c => !c.m_destroyed).ToArray();
 
+        /// <summary>Destroys the object at the end of the frame that is t seconds away.</summary>
+        public static void Destroy(Object obj, float t) => Engine.s_pendingDestroy.Add((obj, Time.time + t));
+
         public static void Destroy(Object obj)
         {
             if (IsNull(obj))

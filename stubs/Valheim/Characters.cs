@@ -123,7 +123,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDeath()
     {
-        Destroy(gameObject);
+        Destroy(gameObject, 0f);
     }
 }
 

@@ -73,6 +73,8 @@ public class Terminal : MonoBehaviour
 
             args.Context.AddString("Spawning object " + prefab.name);
         });
+        new ConsoleCommand("s", "[text] - shouts a message that everyone hears", args =>
+            Chat.instance?.SendText(Chat.Shout, args.FullLine.Substring(args.Args[0].Length).Trim()));
         new ConsoleCommand("tame", "tames all creatures nearby", args =>
         {
             if (Player.m_localPlayer == null)
@@ -118,6 +120,9 @@ public class Terminal : MonoBehaviour
 
 public class Chat : Terminal
 {
+    public const int Normal = 1;
+    public const int Shout = 2;
+
     public static Chat instance;
 
     private GuiInputField m_input = new();
@@ -128,7 +133,14 @@ public class Chat : Terminal
     {
         instance = this;
         base.Awake();
+        ZRoutedRpc.instance?.Register<string, int, string>("ChatMessage", RPC_ChatMessage);
     }
+
+    public void SendText(int type, string text) =>
+        ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", Player.m_localPlayer?.GetPlayerName() ?? "", type, text);
+
+    private void RPC_ChatMessage(long sender, string name, int type, string text) =>
+        Engine.Print(type == Shout ? $"[Shout] {name}: {text}" : $"[Chat] {name}: {text}");
 
     public void InputText()
     {
@@ -145,6 +157,6 @@ public class Chat : Terminal
             return;
         }
 
-        AddString($"{Player.m_localPlayer?.GetPlayerName()}: {text}");
+        SendText(Normal, text);
     }
 }

@@ -65,6 +65,24 @@ public class PrivateArea : MonoBehaviour
 public class Aoe : MonoBehaviour
 {
     public float m_radius = 4f;
+    private bool m_done;
+
+    private void Update()
+    {
+        if (m_done)
+        {
+            return;
+        }
+
+        m_done = true;
+        foreach (Collider collider in FindObjectsOfType<Collider>()
+                     .Where(c => c.GetComponentInParent<Character>() != null && Vector3.Distance(c.transform.position, transform.position) <= m_radius))
+        {
+            OnHit(collider, collider.transform.position);
+        }
+
+        Destroy(gameObject, 0f);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnHit(Collider collider, Vector3 hitPoint)
