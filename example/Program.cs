@@ -23,8 +23,12 @@ public static class Host
 
     public static void Main(string[] args)
     {
-        string name = Option(args, "--name") ?? "Player";
-        Start(name, Option(args, "--guild"), Option(args, "--dir") ?? Path.Combine("run", name));
+        bool dedicated = Array.IndexOf(args, "--server") >= 0;
+        string name = dedicated ? null : Option(args, "--name") ?? "Player";
+        ZNet.s_port = int.TryParse(Option(args, "--port"), out int port) ? port : 0;
+        ZNet.s_connectAddress = Option(args, "--connect");
+        ZNet.s_isServer = ZNet.s_connectAddress == null;
+        Start(name, Option(args, "--guild"), Option(args, "--dir") ?? Path.Combine("run", name ?? "Server"));
         Run(System.Console.In);
     }
 
@@ -45,28 +49,36 @@ public static class Host
         return Math.Abs(hash % 1_000_000_000L) + 1;
     }
 
-    /// <summary>Loads the plugins and starts the world with the local player.</summary>
+    /// <summary>Loads the plugins and starts the world with the local player (none on a dedicated server).</summary>
     public static Player Start(string name, string guild, string dir, params Assembly[] plugins)
     {
         Paths.BepInExRootPath = Path.GetFullPath(Path.Combine(dir, "BepInEx"));
-        long id = PlayerIdFor(name);
+        long id = PlayerIdFor(name ?? "Server");
         ZNet.SetUID(id);
         Chainloader.LoadPlugins(plugins.Length > 0 ? plugins : new[] { typeof(GuildsPlugin).Assembly, Assembly.Load("TameGuildWars") });
 
         new GameObject("_NetScene", typeof(ZNetScene));
         new GameObject("_ObjectDB", typeof(ObjectDB));
         new GameObject("_ZoneSystem", typeof(ZoneSystem));
+        Player player = null;
+        if (name != null)
+        {
+            player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
+            player.m_playerName = name;
+            player.m_playerID = id;
+            Player.m_localPlayer = player;
+            API.AddPlayerToGuild(PlayerReference.fromPlayer(player), guild);
+        }
+
         new GameObject("_ZNet", typeof(ZNet));
+        if (player != null && ZNet.s_isServer)
+        {
+            ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_peerID = id, m_playerID = id });
+        }
+
         new GameObject("_EnemyHud", typeof(EnemyHud));
         new GameObject("_Chat", typeof(Chat));
         Console = new GameObject("_Console", typeof(Terminal)).GetComponent<Terminal>();
-
-        Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity).GetComponent<Player>();
-        player.m_playerName = name;
-        player.m_playerID = id;
-        Player.m_localPlayer = player;
-        ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_peerID = id, m_playerID = id });
-        API.AddPlayerToGuild(PlayerReference.fromPlayer(player), guild);
         return player;
     }
 
@@ -111,6 +123,7 @@ public static class Host
             Engine.Tick(TickSeconds);
         }
 
+        Object.Destroy(ZNet.instance.gameObject);
         Object.Destroy(Chainloader.ManagerObject);
     }
 }

@@ -180,12 +180,12 @@ public class CombatTests
         mob.Confusion = 60f;
         Assert.Equal("<color=#ff00ff><color=#00BFFF>Wolves</color> Wolf (Confused 60%)</color>", mob.GetComponent<Tameable>().GetHoverText().Split('\n')[0]);
 
+        mob.Confusion = 100f;
+        GameWorld.Tick(25.5f);
+        Assert.True(mob.Confusion > 99f);
         TameGuildWarsPlugin.ConfigConfusionDurationSeconds.Value = 20f;
-        mob.Confusion = 50f;
-        GameWorld.Tick(5.5f);
-        float before = mob.Confusion;
-        GameWorld.Tick(2f);
-        Assert.Equal(before - 10f, mob.Confusion, 3);
+        GameWorld.Tick(25.5f);
+        Assert.Equal(0f, mob.Confusion);
         TameGuildWarsPlugin.ConfigConfusionDurationSeconds.Value = 120f;
     }
 

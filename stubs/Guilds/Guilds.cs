@@ -37,6 +37,55 @@ namespace Guilds
             {
                 m_registeredWith = ZRoutedRpc.instance;
                 m_registeredWith.Register<string, string, string>("Guilds GuildChat", RPC_GuildChat);
+                m_registeredWith.Register<string, string, string>("Guilds SetGuild", RPC_SetGuild);
+                m_registeredWith.Register<string>("Guilds Roster", RPC_Roster);
+                m_registeredWith.m_onNewPeer += OnNewPeer;
+            }
+        }
+
+        private static void OnNewPeer(long peer)
+        {
+            if (ZNet.instance.IsServer())
+            {
+                SendRoster();
+            }
+            else if (Player.m_localPlayer != null)
+            {
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer, "Guilds SetGuild", Player.m_localPlayer.GetPlayerID().ToString(), Player.m_localPlayer.GetPlayerName(),
+                    API.GetPlayerGuild(Player.m_localPlayer)?.Name ?? "");
+            }
+        }
+
+        private static void SendRoster() => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "Guilds Roster",
+            string.Join("\n", API.GetGuilds().SelectMany(g => g.Members.Select(m => $"{g.Name}\t{m.id}\t{m.name}"))));
+
+        private static void RPC_SetGuild(long sender, string id, string name, string guild)
+        {
+            if (ZNet.instance.IsServer())
+            {
+                API.AddPlayerToGuild(new PlayerReference { id = id, name = name }, guild);
+                Engine.Print($"[Guilds] {name} is in guild {(guild.Length > 0 ? guild : "none")}");
+                SendRoster();
+            }
+        }
+
+        private static void RPC_Roster(long sender, string roster)
+        {
+            if (ZNet.instance.IsServer())
+            {
+                return;
+            }
+
+            string own = Player.m_localPlayer != null ? API.GetPlayerGuild(Player.m_localPlayer)?.Name : null;
+            API.GetGuilds().Clear();
+            foreach (string[] entry in roster.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split('\t')))
+            {
+                API.AddPlayerToGuild(new PlayerReference { id = entry[1], name = entry[2] }, entry[0]);
+            }
+
+            if (Player.m_localPlayer != null)
+            {
+                API.AddPlayerToGuild(PlayerReference.fromPlayer(Player.m_localPlayer), own);
             }
         }
 

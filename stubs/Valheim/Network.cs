@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -99,7 +100,12 @@ public class ZNet : MonoBehaviour
 
     public static bool s_isServer = true;
 
+    /// <summary>Stand-in settings that the host gives before the world starts: the port a server listens on, the server a client joins.</summary>
+    public static int s_port;
+    public static string s_connectAddress;
+
     public List<PlayerInfo> m_players = new();
+    private ZLink m_link;
 
     public static long GetUID() => s_uid;
 
@@ -111,10 +117,20 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         ZRoutedRpc.instance = new ZRoutedRpc(s_isServer);
+        if (s_isServer && s_port > 0)
+        {
+            m_link = ZLink.Listen(s_port);
+        }
+        else if (!s_isServer)
+        {
+            m_link = ZLink.Connect(s_connectAddress, Player.m_localPlayer);
+        }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnDestroy()
     {
+        m_link?.Close();
         if (instance == this)
         {
             instance = null;
@@ -123,6 +139,23 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => s_isServer;
+
+    internal void SetPlayers(List<PlayerInfo> players)
+    {
+        m_players = players;
+        foreach (Player remote in Player.GetAllPlayers().Where(p => p != Player.m_localPlayer && players.All(i => i.m_playerID != p.GetPlayerID())).ToList())
+        {
+            Destroy(remote.gameObject);
+        }
+
+        foreach (PlayerInfo info in players.Where(i => i.m_peerID != GetUID() && Player.GetPlayer(i.m_playerID) == null && i.m_playerID != 0L))
+        {
+            Player remote = Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(10000f, 0f, 0f), Quaternion.identity).GetComponent<Player>();
+            remote.m_playerName = info.m_name;
+            remote.m_playerID = info.m_playerID;
+            remote.GetComponent<ZNetView>().GetZDO().SetOwner(info.m_peerID);
+        }
+    }
 }
 
 public class ZRoutedRpc
@@ -136,16 +169,16 @@ public class ZRoutedRpc
 
     public Action<long> m_onNewPeer;
 
+    /// <summary>Set by the network stand-in when this process is a client: the server's peer id.</summary>
+    public long m_serverPeerID;
+
+    /// <summary>Set by the network stand-in: sends a call that is not only for this process to the others.</summary>
+    public Action<long, long, string, object[]> m_send;
+
     public ZRoutedRpc(bool server)
     {
         m_server = server;
     }
-
-    /// <summary>Set by the network stand-in when this process is a client: the server's peer id.</summary>
-    public long m_serverPeerID = 0L;
-
-    /// <summary>Set by the network stand-in: sends a call that is not for this process to the others.</summary>
-    public Action<long, long, string, object[]> m_send;
 
     public long GetServerPeerID() => m_server ? ZNet.GetUID() : m_serverPeerID;
 
@@ -176,7 +209,14 @@ public class ZRoutedRpc
     {
         if (m_functions.TryGetValue(methodName, out Delegate f))
         {
-            f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+            try
+            {
+                f.DynamicInvoke(new object[] { sender }.Concat(parameters).ToArray());
+            }
+            catch (TargetInvocationException ex)
+            {
+                Engine.Print("[Exception] " + ex.InnerException);
+            }
         }
     }
 }
