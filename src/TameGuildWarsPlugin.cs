@@ -144,6 +144,10 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
     private bool _allyRpcRegistered;
     private bool _allyRpcRegistrationStarted;
 
+    // Held here: a watcher that nothing references is collected and stops raising events.
+    private FileSystemWatcher? _configWatcher;
+    private FileSystemWatcher? _alliesWatcher;
+
     internal static TameGuildWarsPlugin? Instance;
 
     private readonly Harmony _harmony = new(ModGUID);
@@ -337,7 +341,7 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
             _allyRpcRegistrationStarted = true;
         }
 
-        FileSystemWatcher watcher =
+        FileSystemWatcher watcher = _configWatcher =
             new(BepInEx.Paths.ConfigPath, ConfigFileName);
         watcher.Changed += ReadConfigValues;
         watcher.Created += ReadConfigValues;
@@ -346,7 +350,7 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
         watcher.SynchronizingObject = BepInEx.ThreadingHelper.SynchronizingObject;
         watcher.EnableRaisingEvents = true;
 
-        FileSystemWatcher watcher2 = new(BepInEx.Paths.ConfigPath,
+        FileSystemWatcher watcher2 = _alliesWatcher = new(BepInEx.Paths.ConfigPath,
             "TameGuildWarsAllies.txt");
         watcher2.Changed += ReadAlliesValues;
         watcher2.Created += ReadAlliesValues;

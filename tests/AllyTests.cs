@@ -90,13 +90,11 @@ public class AllyTests
     [Fact]
     public void EditingTheAlliesFileByHandChangesTheSyncedAllies()
     {
-        for (int i = 0; i < 250 && !GuildUtils.IsAlly("Wolves", "Foxes"); i++)
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        File.WriteAllText(Path.Combine(GameWorld.ConfigDir, "TameGuildWarsAllies.txt"), "tgw_ally_wolves_foxes\n");
+        for (int i = 0; i < 100 && !GuildUtils.IsAlly("Wolves", "Foxes"); i++)
         {
-            if (i % 50 == 0)
-            {
-                File.WriteAllText(Path.Combine(GameWorld.ConfigDir, "TameGuildWarsAllies.txt"), "tgw_ally_wolves_foxes\n");
-            }
-
             Thread.Sleep(20);
             GameWorld.Tick(0.05f);
         }
