@@ -147,6 +147,7 @@ public class Tameable : MonoBehaviour, Interactable
     public ZNetView m_nview;
     public EffectList m_petEffect = new();
     public float m_fedDuration = 30f;
+    private float m_lastFedTime = float.MinValue;
 
     private void Awake()
     {
@@ -188,29 +189,49 @@ public class Tameable : MonoBehaviour, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    public bool IsHungry() => Time.time - m_lastFedTime > m_fedDuration;
+
+    public void ResetFeedingTimer() => m_lastFedTime = float.MinValue;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnConsumedItem(ItemDrop item)
     {
+        m_lastFedTime = Time.time;
     }
 }
 
+/// <summary>A fed tamed creature with a partner of its kind close by has one offspring.</summary>
 public class Procreation : MonoBehaviour
 {
     public GameObject m_offspring;
+    public float m_updateInterval = 10f;
+    public float m_partnerCheckRange = 3f;
     private Character m_character;
+    private Tameable m_tameable;
 
-    private void Awake() => m_character = GetComponent<Character>();
+    private void Awake()
+    {
+        m_character = GetComponent<Character>();
+        m_tameable = GetComponent<Tameable>();
+        InvokeRepeating(nameof(Procreate), m_updateInterval, m_updateInterval);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Procreate()
     {
-        if (!m_character.IsTamed() || m_offspring == null)
+        if (!m_character.IsTamed() || m_tameable.IsHungry() || !Character.GetAllCharacters().Any(c =>
+                c != m_character && c.IsTamed() && c.name == m_character.name && Vector3.Distance(c.transform.position, transform.position) <= m_partnerCheckRange))
         {
             return;
         }
 
+        m_tameable.ResetFeedingTimer();
         GameObject child = Instantiate<GameObject>(m_offspring, transform.position + new Vector3(1f, 0f, 0f), Quaternion.identity);
         child.GetComponent<Character>()?.SetTamed(true);
+        if (child.TryGetComponent(out EggGrow egg))
+        {
+            egg.m_tamed = true;
+        }
     }
 }
 

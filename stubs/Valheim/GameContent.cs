@@ -39,6 +39,16 @@ public static class GameContent
         prefabs.Add(skeleton);
         prefabs.Add(petEffect);
         prefabs.Add(cub);
+        GameObject hen = Creature("Hen", "Hen", 20f, typeof(Tameable), typeof(Procreation));
+        hen.GetComponent<MonsterAI>().m_consumeItems.Add(prefabs.Find(p => p.name == "RawMeat").GetComponent<ItemDrop>());
+        GameObject chick = Creature("Chicken", "Chicken", 10f, typeof(Growup));
+        chick.GetComponent<Growup>().m_grownPrefab = hen;
+        GameObject egg = GameObject.CreatePrefab("ChickenEgg", typeof(ZNetView), typeof(ItemDrop), typeof(EggGrow));
+        egg.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_chicken_egg";
+        egg.GetComponent<EggGrow>().m_grownPrefab = chick;
+        hen.GetComponent<Procreation>().m_offspring = egg;
+        Localization.instance.AddWord("item_chicken_egg", "Egg");
+        prefabs.AddRange(new[] { hen, chick, egg });
         prefabs.Add(Station("piece_workbench", "Workbench"));
         prefabs.Add(Station("piece_magetable", "Galdr table"));
         return prefabs;

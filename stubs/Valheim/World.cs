@@ -100,9 +100,27 @@ public class EnemyHud : MonoBehaviour
 
     public static EnemyHud instance;
 
+    public float m_maxShowDistance = 10f;
     private readonly Dictionary<Character, HudData> m_huds = new();
 
     private void Awake() => instance = this;
+
+    private bool InRange(Character c) =>
+        c != null && Player.m_localPlayer != null && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) <= m_maxShowDistance;
+
+    private void Update()
+    {
+        foreach (Character gone in m_huds.Keys.Where(c => !InRange(c)).ToList())
+        {
+            Destroy(m_huds[gone].m_gui);
+            m_huds.Remove(gone);
+        }
+
+        foreach (Character c in Character.GetAllCharacters().Where(c => !c.IsPlayer() && InRange(c)).ToList())
+        {
+            ShowHud(c, false);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowHud(Character c, bool isMount)
