@@ -165,10 +165,6 @@ namespace BepInEx.Configuration
 
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public IEnumerable<ConfigDefinition> Keys => m_entries.Keys;
-
-        public event EventHandler ConfigReloaded;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             ConfigDefinition definition = new(section, key);
@@ -238,7 +234,6 @@ namespace BepInEx.Configuration
                 SaveOnConfigSet = save;
             }
 
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         public void Save()

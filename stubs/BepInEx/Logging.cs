@@ -24,8 +24,6 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

@@ -70,8 +70,6 @@ namespace BepInEx
         public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public static class ThreadingHelper

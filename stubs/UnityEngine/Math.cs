@@ -29,8 +29,6 @@ namespace UnityEngine
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
 
-        public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
 
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -119,8 +117,6 @@ namespace UnityEngine
 
         public static float Max(float a, float b) => Math.Max(a, b);
 
-        public static float Min(float a, float b) => Math.Min(a, b);
-
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -139,8 +135,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random s_random = new();
-
-        public static void InitState(int seed) => s_random = new System.Random(seed);
 
         public static float value => (float)s_random.NextDouble();
 

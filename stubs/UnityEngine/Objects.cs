@@ -204,10 +204,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().FirstOrDefault();
 
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(c => !c.m_destroyed && type.IsInstanceOfType(c));
-
-        public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();

@@ -24,7 +24,6 @@ public class MessageHud
 public class HitData
 {
     public float m_damage;
-    public Vector3 m_point;
     private Character m_attacker;
 
     public Character GetAttacker() => m_attacker;
@@ -130,8 +129,6 @@ public class Character : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
-
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public void AddItem(ItemDrop.ItemData item) => m_inventory.Add(item);
 

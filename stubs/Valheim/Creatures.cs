@@ -31,8 +31,6 @@ public class BaseAI : MonoBehaviour
 
     public virtual Character GetTargetCreature() => null;
 
-    public bool IsAlerted() => m_alerted;
-
     public virtual void SetAlerted(bool alert) => m_alerted = alert;
 
     public void StopMoving()

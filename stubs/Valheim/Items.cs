@@ -81,7 +81,6 @@ public static class Piece
 public class Recipe : Object
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;

@@ -22,8 +22,6 @@ public class ZDO
 
     public void SetOwner(long uid) => m_owner = uid;
 
-    public long GetOwner() => m_owner;
-
     private T Get<T>(string name, T defaultValue) =>
         m_values.TryGetValue(name, out object value) ? (T)Convert.ChangeType(value, typeof(T)) : defaultValue;
 
@@ -74,8 +72,6 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name] = f;
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
