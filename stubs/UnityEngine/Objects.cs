@@ -151,8 +151,6 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
 
-        public bool activeSelf => m_active;
-
         internal bool m_live => !m_isPrefab && m_active && !m_destroyed;
 
         public void SetActive(bool value)
