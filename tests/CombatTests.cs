@@ -157,6 +157,7 @@ public class CombatTests
         TameGuildWarsPlugin.ConfigConfusionBomb2Min.Value = TameGuildWarsPlugin.ConfigConfusionBomb2Max.Value = 40f;
         TameGuildWarsPlugin.ConfigConfusionBomb3Min.Value = TameGuildWarsPlugin.ConfigConfusionBomb3Max.Value = 80f;
         TamedGuildMob mob = GameWorld.SpawnTamedWolf(new Vector3(30f, 0f, 0f));
+        GameWorld.SpawnTamedWolf(new Vector3(40f, 0f, 0f));
         float Bomb(string name)
         {
             mob.Confusion = 0f;

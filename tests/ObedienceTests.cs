@@ -93,6 +93,7 @@ public class ObedienceTests
     public void FoodOfAnotherGuildLowersObedienceWhenTheCreatureEatsIt()
     {
         TamedGuildMob wolf = GameWorld.SpawnTamedWolf(new Vector3(3f, 0f, 0f));
+        GameWorld.SpawnTamedWolf(new Vector3(40f, 0f, 0f));
         Player bear = GameWorld.AddPlayer("PlayerB", "Bears", new Vector3(3f, 0f, -1f));
 
         ItemDrop food = Drop(bear, "RawMeat", out ItemDrop.ItemData left);

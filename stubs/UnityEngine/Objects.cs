@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's object model: Object, GameObject, Component, Transform,
 // Behaviour, MonoBehaviour. Only what the plugin and the other stand-ins call.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -238,10 +239,10 @@ namespace UnityEngine
                 Component copy = (Component)map[component];
                 for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
                 {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(f => !f.IsInitOnly))
                     {
                         object value = field.GetValue(component);
-                        field.SetValue(copy, value != null && map.TryGetValue(value, out object mapped) ? mapped : value);
+                        field.SetValue(copy, value != null && map.TryGetValue(value, out object mapped) ? mapped : value is IList list ? Activator.CreateInstance(value.GetType(), list) : value);
                     }
                 }
             }
