@@ -538,6 +538,6 @@ public static class GuildUtils
 
     public static bool API_CanCaptureCreature(Player player, Character character)
     {
-        return true;
+        return !character.TryGetComponent<TamedGuildMob>(out var mob) || mob.IsSameGuild(GetPlayerGuildName(player));
     }
 }

@@ -161,11 +161,12 @@ public class OffspringTests
         TamedGuildMob wolf = GameWorld.SpawnTamedWolf(Vector3.zero);
         Assert.True(GuildUtils.API_SetTamedGuildMobData("55:Bears:PlayerB:77:12", wolf.Character));
         Assert.Equal(("Bears", 55f, "PlayerB", 77L, 12f), (wolf.GuildName, wolf.Obedience, wolf.TamerName, wolf.TamerID, wolf.Confusion));
+        Assert.False(GuildUtils.API_CanCaptureCreature(GameWorld.Local, wolf.Character));
+        Assert.True(GuildUtils.API_CanCaptureCreature(GameWorld.AddPlayer("PlayerB", "Bears", Vector3.zero), wolf.Character));
         GuildUtils.API_SetTamedGuildMobData("x:Owls", wolf.Character);
         Assert.Equal(("Owls", 0f, "PlayerB", 77L), (wolf.GuildName, wolf.Obedience, wolf.TamerName, wolf.TamerID));
         GameWorld.Type("spawn Wolf");
         Assert.False(GuildUtils.API_SetTamedGuildMobData("55:Bears", Character.GetAllCharacters().Last()));
-        Assert.True(GuildUtils.API_CanCaptureCreature(GameWorld.Local, wolf.Character));
 
         KeyboardShortcut shortcut = new(KeyCode.G, KeyCode.LeftAlt);
         Input.Hold(KeyCode.G);
