@@ -282,20 +282,11 @@ namespace BepInEx.Configuration
             m_allKeys = new[] { mainKey }.Concat(modifiers ?? Array.Empty<KeyCode>()).ToArray();
         }
 
-        public static readonly KeyboardShortcut Empty = new(KeyCode.None);
-
         public KeyCode MainKey => m_allKeys is { Length: > 0 } ? m_allKeys[0] : KeyCode.None;
 
         public IEnumerable<KeyCode> Modifiers => m_allKeys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 
         public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", m_allKeys);
-
-        public static KeyboardShortcut Deserialize(string str)
-        {
-            KeyCode[] keys = str.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(k => Enum.Parse<KeyCode>(k, true)).ToArray();
-            return keys.Length == 0 ? Empty : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
-        }
     }
 
     public static class TomlTypeConverter
@@ -324,11 +315,6 @@ namespace BepInEx.Configuration
             if (valueType.IsEnum)
             {
                 return Enum.Parse(valueType, value, true);
-            }
-
-            if (valueType == typeof(KeyboardShortcut))
-            {
-                return KeyboardShortcut.Deserialize(value);
             }
 
             return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);

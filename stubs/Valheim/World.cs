@@ -94,7 +94,6 @@ public class EnemyHud : MonoBehaviour
 {
     public class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
     }
 
@@ -129,7 +128,7 @@ public class EnemyHud : MonoBehaviour
         {
             GameObject gui = new("EnemyHud(Clone)");
             gui.transform.SetParent(transform, false);
-            m_huds[c] = new HudData { m_character = c, m_gui = gui };
+            m_huds[c] = new HudData { m_gui = gui };
         }
     }
 }
