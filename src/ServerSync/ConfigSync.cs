@@ -139,7 +139,7 @@ public class ConfigSync
 			return;
 		}
 
-		if (serverValues.TryGetValue(changed, out string serverValue))
+		if (serverValues.TryGetValue(changed, out string? serverValue))
 		{
 			ApplyServerValue(changed, serverValue, true);
 		}

@@ -285,8 +285,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => m_allKeys is { Length: > 0 } ? m_allKeys[0] : KeyCode.None;
 
         public IEnumerable<KeyCode> Modifiers => m_allKeys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
-
-        public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", m_allKeys);
     }
 
     public static class TomlTypeConverter

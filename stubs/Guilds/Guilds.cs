@@ -106,8 +106,6 @@ namespace Guilds
         public static PlayerReference fromPlayer(Player player) => new() { id = player.GetPlayerID().ToString(), name = player.GetPlayerName() };
 
         public static PlayerReference fromPlayerInfo(ZNet.PlayerInfo playerInfo) => new() { id = playerInfo.m_playerID.ToString(), name = playerInfo.m_name };
-
-        public override string ToString() => $"{name} ({id})";
     }
 
     public class Guild
