@@ -369,6 +369,30 @@ public static class GuildUtils
         return false;
     }
 
+    /// <summary>
+    /// True when the requested target of an ally request is the sender's guild or player name,
+    /// compared without case or padding.
+    /// </summary>
+    public static bool IsSenderAllyRequestTarget(long sender, string requestedTarget)
+    {
+        if (ZNet.instance == null)
+        {
+            return false;
+        }
+
+        foreach (var playerInfo in ZNet.instance.m_players)
+        {
+            if (TryGetPlayerInfoPeerId(playerInfo, out var peerId) && peerId == sender)
+            {
+                var guildName = Guilds.API.GetPlayerGuild(PlayerReference.fromPlayerInfo(playerInfo))?.Name ?? string.Empty;
+                return string.Equals(guildName.Trim(), requestedTarget.Trim(), StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(playerInfo.m_name?.Trim(), requestedTarget.Trim(), StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        return false;
+    }
+
     private static bool TryGetPlayerInfoPeerId(ZNet.PlayerInfo playerInfo, out long peerId)
     {
         peerId = 0;

@@ -209,6 +209,12 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
         [HarmonyPostfix]
         private static void Postfix()
         {
+            // Each session's ZNet brings a new ZRoutedRpc, which needs the calls registered again.
+            if (Instance != null)
+            {
+                Instance._allyRpcRegistered = false;
+            }
+
             Instance?.TryRegisterAllyRpc();
         }
     }
@@ -487,6 +493,11 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
 
     private static void RPC_TGW_SendSharedChatInput(long sender, string inputText)
     {
+        if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID())
+        {
+            return;
+        }
+
         SendRawChatInput(inputText);
     }
 
@@ -634,6 +645,12 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
         }
 
         TameGuildWarsLogger.LogInfo($"Received TGW_RespondAllyRequest RPC from sender {sender}: requester='{requesterGuild}', target='{requestedTarget}', accepted={accepted}.");
+
+        if (!GuildUtils.IsSenderAllyRequestTarget(sender, requestedTarget))
+        {
+            TameGuildWarsLogger.LogWarning($"Rejected TGW_RespondAllyRequest from sender {sender}: sender is not the requested target '{requestedTarget}'.");
+            return;
+        }
 
         if (!GuildUtils.TryGetPendingAllyRequest(requesterGuild, requestedTarget, out _))
         {

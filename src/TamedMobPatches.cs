@@ -429,10 +429,10 @@ namespace TameGuildWars
                 return;
             }
 
-            string victimGuild = component.GuildName;
+            string victimGuild = SanitizeGuildText(component.GuildName);
             string mobName = Localization.instance.Localize(__instance.m_name);
-            string playerName = player.GetPlayerName();
-            string killerLabel = ((string.IsNullOrEmpty(killerGuild) || killerGuild == "No Guild") ? "a lone warrior" : ("<" + killerGuild + "> " + playerName));
+            string playerName = SanitizeGuildText(player.GetPlayerName());
+            string killerLabel = ((string.IsNullOrEmpty(killerGuild) || killerGuild == "No Guild") ? "a lone warrior" : ("<" + SanitizeGuildText(killerGuild) + "> " + playerName));
             int stars = __instance.GetLevel() - 1;
             string[] messages = new string[5]
             {
@@ -447,7 +447,7 @@ namespace TameGuildWars
             // to 4.
             string message = messages[Random.Range(0, messages.Length)];
 
-            if (IsLocalGuildDeathAnnouncer(victimGuild))
+            if (IsLocalGuildDeathAnnouncer(component.GuildName))
             {
                 TameGuildWarsPlugin.SendGuildChatInput(message);
             }

@@ -74,6 +74,15 @@ public class AllyTests
         Assert.Contains($"[Warning:TameGuildWars] Rejected ally update from sender {LocalPeer}: claimed guild 'Bears' but actual guild was 'Wolves'.",
             GameWorld.Printed(() => ZRoutedRpc.instance.HandleRoutedRPC(LocalPeer, "TGW_SetAlly", new object[] { "Bears", "Wolves", true })));
         Assert.False(GuildUtils.IsAlly("Bears", "Wolves"));
+
+        // Only the requested target answers a request, by its guild or its player name.
+        GameWorld.Type("guild_ally add Bears");
+        Assert.Contains($"[Warning:TameGuildWars] Rejected TGW_RespondAllyRequest from sender {LocalPeer}: sender is not the requested target 'Bears'.",
+            GameWorld.Type("guild_ally accept Wolves Bears"));
+        Assert.False(GuildUtils.IsAlly("Wolves", "Bears"));
+        GuildUtils.CreatePendingAllyRequest("Bears", "PlayerA", 7L);
+        Assert.Contains("[Shout] PlayerA: Alliance formed between Bears and playera.", GameWorld.Type("guild_ally accept Bears playera"));
+        Assert.True(GuildUtils.IsAlly("Bears", "PlayerA"));
     }
 
     [Fact]

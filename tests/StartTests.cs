@@ -45,8 +45,24 @@ public class StartTests
 
         Assert.Contains("IxteTro.TameGuildWars", Harmony.GetPatchInfo(AccessTools.Method(typeof(Tameable), "Tame")).Owners);
         Assert.False(Chainloader.PluginInfos["IxteTro.TameGuildWars"].Instance.IsInvoking("TryRegisterAllyRpc"));
-        Assert.Contains("[Center] Ally request from Bears. Use guild_ally accept Bears Wolves or guild_ally deny Bears Wolves",
-            GameWorld.Printed(() => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "TGW_NotifyAllyRequest", "Bears", "Wolves")));
+        const string prompt = "[Center] Ally request from Bears. Use guild_ally accept Bears Wolves or guild_ally deny Bears Wolves";
+        Assert.Contains(prompt, GameWorld.Printed(() => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "TGW_NotifyAllyRequest", "Bears", "Wolves")));
+
+        // Joining another session brings a new ZNet and ZRoutedRpc, which get the calls too.
+        ZNet firstNet = ZNet.instance;
+        ZRoutedRpc firstRpc = ZRoutedRpc.instance;
+        GameObject secondNet = new("_ZNet", typeof(ZNet));
+        try
+        {
+            Assert.NotSame(firstRpc, ZRoutedRpc.instance);
+            Assert.Contains(prompt, GameWorld.Printed(() => ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "TGW_NotifyAllyRequest", "Bears", "Wolves")));
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(secondNet);
+            ZNet.instance = firstNet;
+            ZRoutedRpc.instance = firstRpc;
+        }
         Assert.Equal(player, Player.m_localPlayer);
     }
 
