@@ -20,7 +20,7 @@ namespace TameGuildWars
 
             // Strips existing tags from the vanilla name first, so tags never nest or pile up.
             __result = TamedMobPatches.SanitizeGuildText(__result);
-            TamedGuildMob component = ((Component)__instance).GetComponent<TamedGuildMob>();
+            TamedGuildMob component = __instance.GetComponent<TamedGuildMob>();
             if (component != null)
             {
                 string guildName = component.GuildName;
@@ -50,7 +50,7 @@ namespace TameGuildWars
                 {
                     __result = "<color=#ff00ff>" + __result + "</color>";
                 }
-                else if ((Object)Player.m_localPlayer != (Object)null)
+                else if (Player.m_localPlayer != null)
                 {
                     long playerID = Player.m_localPlayer.GetPlayerID();
                     string localGuildName = TamedMobPatches.SanitizeGuildText(GuildUtils.GetPlayerGuildName(Player.m_localPlayer));
@@ -80,7 +80,7 @@ namespace TameGuildWars
                         {
                             // Red marks a foreign creature that is targeting, or was alarmed by,
                             // the local player. Any other foreign creature stays orange.
-                            bool isTargeted = (Object)component.MonsterAi != (Object)null && (Object)component.MonsterAi.GetTargetCreature() == (Object)Player.m_localPlayer;
+                            bool isTargeted = component.MonsterAi != null && component.MonsterAi.GetTargetCreature() == Player.m_localPlayer;
                             bool raisedAlarm = component.AlarmPlayerId == playerID;
                             if (isTargeted || raisedAlarm)
                             {

@@ -35,7 +35,7 @@ namespace TameGuildWars
                 return;
             }
 
-            TamedGuildMob guildMob = ((Component)c).GetComponent<TamedGuildMob>();
+            TamedGuildMob guildMob = c.GetComponent<TamedGuildMob>();
             if (guildMob == null || string.IsNullOrEmpty(guildMob.GuildName))
             {
                 return;
@@ -47,7 +47,7 @@ namespace TameGuildWars
                 return;
             }
 
-            if (HudsField == (FieldInfo)null)
+            if (HudsField == null)
             {
                 return;
             }
@@ -64,18 +64,18 @@ namespace TameGuildWars
                 return;
             }
 
-            if (HudGuiField == (FieldInfo)null)
+            if (HudGuiField == null)
             {
                 HudGuiField = hud.GetType().GetField("m_gui", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             }
 
-            if (HudGuiField == (FieldInfo)null)
+            if (HudGuiField == null)
             {
                 return;
             }
 
             GameObject hudRoot = HudGuiField.GetValue(hud) as GameObject;
-            if ((Object)hudRoot == (Object)null)
+            if (hudRoot == null)
             {
                 return;
             }
@@ -83,9 +83,9 @@ namespace TameGuildWars
             // The GuildIconUiRefs marker on the hud root ensures the icon is created only once per
             // pooled hud object, and later calls only update it.
             GuildIconUiRefs guildIconUiRefs = hudRoot.GetComponent<GuildIconUiRefs>();
-            if ((Object)guildIconUiRefs == (Object)null)
+            if (guildIconUiRefs == null)
             {
-                GameObject iconObject = new GameObject("TGW_GuildIcon", new global::System.Type[1] { typeof(RectTransform) });
+                GameObject iconObject = new GameObject("TGW_GuildIcon", typeof(RectTransform));
                 iconObject.transform.SetParent(hudRoot.transform, false);
                 RectTransform iconRect = iconObject.GetComponent<RectTransform>();
                 Image iconImage = iconObject.AddComponent<Image>();
@@ -102,7 +102,7 @@ namespace TameGuildWars
             }
 
             RectTransform rectTransform = guildIconUiRefs.RectTransform;
-            if ((Object)rectTransform != (Object)null)
+            if (rectTransform != null)
             {
                 Vector2 offset = new Vector2(TameGuildWarsPlugin.ConfigGuildIconOffsetX.Value, TameGuildWarsPlugin.ConfigGuildIconOffsetY.Value);
                 // Size, position, sprite and enabled state are written only when they differ,
@@ -119,18 +119,18 @@ namespace TameGuildWars
             }
 
             Image image = guildIconUiRefs.Image;
-            if ((Object)image != (Object)null)
+            if (image != null)
             {
-                if ((Object)image.sprite != (Object)guildIcon)
+                if (image.sprite != guildIcon)
                 {
                     image.sprite = guildIcon;
                 }
 
                 // The icon is re-enabled here but never disabled, so a reused hud keeps its last
                 // icon when the early returns above skip it.
-                if (!((Behaviour)image).enabled)
+                if (!image.enabled)
                 {
-                    ((Behaviour)image).enabled = true;
+                    image.enabled = true;
                 }
             }
         }

@@ -78,7 +78,7 @@ public static class MonsterAIPatches
 				// so the ghost is dropped anyway.
 				Traverse val = Traverse.Create(__instance);
 				val.Field("m_targetCreature").SetValue(null);
-				val.Method("SetAlerted", new object[1] { false }).GetValue();
+				val.Method("SetAlerted", new object[] { false }).GetValue();
 			}
 		}
 		TamedGuildMob component2 = __instance.GetComponent<TamedGuildMob>();

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -42,8 +41,8 @@ public static class ProcreationPatches
 		[HarmonyTranspiler]
 		private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 		{
-			MethodInfo procreationHook = AccessTools.DeclaredMethod(typeof(InterceptProcreationAddGuild), "OnCreateChild", (Type[])null, (Type[])null);
-			MethodInfo methodInfo = typeof(UnityEngine.Object).GetMethods().First((MethodInfo m) => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
+			MethodInfo procreationHook = AccessTools.DeclaredMethod(typeof(InterceptProcreationAddGuild), "OnCreateChild");
+			MethodInfo methodInfo = typeof(UnityEngine.Object).GetMethods().First(m => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
 				.MakeGenericMethod(typeof(GameObject));
 			List<CodeInstruction> list = new List<CodeInstruction>(instructions);
 			// Only the first Instantiate call is hooked, so a second spawn in Procreate is not
@@ -54,8 +53,8 @@ public static class ProcreationPatches
 				if (setProcHook && list[i].opcode == OpCodes.Call && list[i].OperandIs(methodInfo))
 				{
 					yield return list[i];
-					yield return new CodeInstruction(OpCodes.Ldarg_0, (object)null);
-					yield return new CodeInstruction(OpCodes.Call, (object)procreationHook);
+					yield return new CodeInstruction(OpCodes.Ldarg_0);
+					yield return new CodeInstruction(OpCodes.Call, procreationHook);
 					setProcHook = false;
 					// Advances past the original call, which was already yielded, so it is not
 					// emitted twice; the loop then yields the following instruction.
@@ -93,8 +92,8 @@ public static class ProcreationPatches
 		[HarmonyTranspiler]
 		private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 		{
-			MethodInfo growupHook = AccessTools.DeclaredMethod(typeof(InterceptGrowup), "OnGrowup", (Type[])null, (Type[])null);
-			MethodInfo instantiator = typeof(UnityEngine.Object).GetMethods().First((MethodInfo m) => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
+			MethodInfo growupHook = AccessTools.DeclaredMethod(typeof(InterceptGrowup), "OnGrowup");
+			MethodInfo instantiator = typeof(UnityEngine.Object).GetMethods().First(m => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
 				.MakeGenericMethod(typeof(GameObject));
 			// Unlike the procreation patch, every matching Instantiate call is hooked here.
 			foreach (CodeInstruction code in instructions)
@@ -106,8 +105,8 @@ public static class ProcreationPatches
 				}
 				// The hook takes the new object from the stack and 'this' as the second argument,
 				// then puts the object back.
-				yield return new CodeInstruction(OpCodes.Ldarg_0, (object)null);
-				yield return new CodeInstruction(OpCodes.Call, (object)growupHook);
+				yield return new CodeInstruction(OpCodes.Ldarg_0);
+				yield return new CodeInstruction(OpCodes.Call, growupHook);
 			}
 		}
 	}
@@ -139,8 +138,8 @@ public static class ProcreationPatches
 		[HarmonyTranspiler]
 		private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 		{
-			MethodInfo growupHook = AccessTools.DeclaredMethod(typeof(InterceptEggGrowup), "OnEggGrowup", (Type[])null, (Type[])null);
-			MethodInfo instantiator = typeof(UnityEngine.Object).GetMethods().First((MethodInfo m) => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
+			MethodInfo growupHook = AccessTools.DeclaredMethod(typeof(InterceptEggGrowup), "OnEggGrowup");
+			MethodInfo instantiator = typeof(UnityEngine.Object).GetMethods().First(m => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
 				.MakeGenericMethod(typeof(GameObject));
 			foreach (CodeInstruction code in instructions)
 			{
@@ -149,8 +148,8 @@ public static class ProcreationPatches
 				{
 					continue;
 				}
-				yield return new CodeInstruction(OpCodes.Ldarg_0, (object)null);
-				yield return new CodeInstruction(OpCodes.Call, (object)growupHook);
+				yield return new CodeInstruction(OpCodes.Ldarg_0);
+				yield return new CodeInstruction(OpCodes.Call, growupHook);
 			}
 		}
 	}

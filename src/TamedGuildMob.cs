@@ -1183,9 +1183,9 @@ namespace TameGuildWars {
             Tameable tameable = GetComponent<Tameable>();
             // Creatures with a stock Tameable component are handled by it, so the guild claim and
             // guild change below run only on creatures without one.
-            if ((bool)(UnityEngine.Object)tameable)
+            if (tameable)
                 return tameable.Interact(user, hold, alt);
-            if (!this.m_nview.IsValid() || hold)
+            if (!m_nview.IsValid() || hold)
                 return false;
 
             if (Character == null || !Character.IsTamed()) {
@@ -1376,17 +1376,17 @@ namespace TameGuildWars {
           string[] strArray = payload.Split(':');
           // A missing or unreadable obedience becomes 0. Missing later fields keep their current
           // values.
-          if (strArray.Count<string>() > 0 && float.TryParse(strArray[0],out var val))
+          if (strArray.Length > 0 && float.TryParse(strArray[0],out var val))
               Obedience = val;
           else
               Obedience = 0.0f;
-          if (strArray.Count<string>() > 1)
+          if (strArray.Length > 1)
               GuildName = strArray[1];
-          if (strArray.Count<string>() > 2)
+          if (strArray.Length > 2)
               TamerName = strArray[2];
-          if (strArray.Count<string>() > 3 && long.TryParse(strArray[3], out var tamerId))
+          if (strArray.Length > 3 && long.TryParse(strArray[3], out var tamerId))
               TamerID = tamerId;
-          if (strArray.Count<string>() > 4 && float.TryParse(strArray[4], out var confusionVal))
+          if (strArray.Length > 4 && float.TryParse(strArray[4], out var confusionVal))
               Confusion = confusionVal;
         }
     }

@@ -45,10 +45,10 @@ namespace TameGuildWars
                 return null;
             }
 
-            TamedGuildMob component = ((Component)character).GetComponent<TamedGuildMob>();
+            TamedGuildMob component = character.GetComponent<TamedGuildMob>();
             if (component == null)
             {
-                component = ((Component)character).gameObject.AddComponent<TamedGuildMob>();
+                component = character.gameObject.AddComponent<TamedGuildMob>();
             }
 
             return component;
@@ -69,7 +69,7 @@ namespace TameGuildWars
                 // The component is non-null here because IsTamed was checked just above.
                 if (tamedGuildMob.TamerID == 0)
                 {
-                    Player closestPlayer = Player.GetClosestPlayer(((Component)__instance).transform.position, 20f);
+                    Player closestPlayer = Player.GetClosestPlayer(__instance.transform.position, 20f);
                     if (closestPlayer != null)
                     {
                         string guildName = GuildUtils.GetPlayerGuildName(closestPlayer);
@@ -237,7 +237,7 @@ namespace TameGuildWars
         [HarmonyPatch(typeof(Character), "GetHoverText")]
         private static void CharacterHoverTextPostfix(Character __instance, ref string __result)
         {
-            if (!__instance.IsTamed() || (bool)((Component)__instance).GetComponent<Tameable>())
+            if (!__instance.IsTamed() || (bool)__instance.GetComponent<Tameable>())
             {
                 return;
             }
@@ -307,7 +307,7 @@ namespace TameGuildWars
                     {
                         if (!hold)
                         {
-                            ((Character)player).Message(MessageHud.MessageType.Center, "This beast is wild, but belongs to another.");
+                            player.Message(MessageHud.MessageType.Center, "This beast is wild, but belongs to another.");
                         }
 
                         return false;
@@ -315,7 +315,7 @@ namespace TameGuildWars
 
                     if ((Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) && guildName != "No Guild" && tamedGuildMob.TryClaim(player, guildName))
                     {
-                        ((Character)player).Message(MessageHud.MessageType.Center, "Mob claimed for guild: " + guildName, 0, null);
+                        player.Message(MessageHud.MessageType.Center, "Mob claimed for guild: " + guildName);
                         return false;
                     }
                 }
@@ -328,7 +328,7 @@ namespace TameGuildWars
 
                     if (tamedGuildMob.TryChangeGuild(player, guildName))
                     {
-                        ((Character)player).Message(MessageHud.MessageType.Center, "Mob updated to guild: " + guildName, 0, null);
+                        player.Message(MessageHud.MessageType.Center, "Mob updated to guild: " + guildName);
                         return false;
                     }
                 }
@@ -361,7 +361,7 @@ namespace TameGuildWars
                     {
                         if (__instance.m_petEffect != null)
                         {
-                            __instance.m_petEffect.Create(((Component)__instance).transform.position, Quaternion.identity, null, 1f, -1);
+                            __instance.m_petEffect.Create(__instance.transform.position, Quaternion.identity, null, 1f, -1);
                         }
 
                         return false;
@@ -373,7 +373,7 @@ namespace TameGuildWars
                 {
                     if (!hold)
                     {
-                        ((Character)player).Message(MessageHud.MessageType.Center, "This beast belongs to another.");
+                        player.Message(MessageHud.MessageType.Center, "This beast belongs to another.");
                     }
 
                     return false;
@@ -397,7 +397,7 @@ namespace TameGuildWars
                 return;
             }
 
-            TamedGuildMob component = ((Component)__instance).GetComponent<TamedGuildMob>();
+            TamedGuildMob component = __instance.GetComponent<TamedGuildMob>();
             if (component == null || string.IsNullOrEmpty(component.GuildName))
             {
                 return;
@@ -474,7 +474,7 @@ namespace TameGuildWars
             long lowestId = playerID;
             foreach (Player allPlayer in Player.GetAllPlayers())
             {
-                if (!(allPlayer == null) && string.Equals(GuildUtils.GetPlayerGuildName(allPlayer), guildName, global::System.StringComparison.OrdinalIgnoreCase))
+                if (allPlayer != null && string.Equals(GuildUtils.GetPlayerGuildName(allPlayer), guildName, global::System.StringComparison.OrdinalIgnoreCase))
                 {
                     long otherId = allPlayer.GetPlayerID();
                     if (otherId != 0L && otherId < lowestId)
@@ -495,30 +495,30 @@ namespace TameGuildWars
         [HarmonyPatch(typeof(Aoe), "OnHit")]
         private static void AoeConfusionPatch(Aoe __instance, Collider collider)
         {
-            if (!TryGetConfusionRange(((Object)((Component)__instance).gameObject).name, out float minConfusion, out float maxConfusion))
+            if (!TryGetConfusionRange(__instance.gameObject.name, out float minConfusion, out float maxConfusion))
             {
                 return;
             }
 
-            ZNetView aoeView = ((Component)__instance).GetComponent<ZNetView>();
+            ZNetView aoeView = __instance.GetComponent<ZNetView>();
             if (aoeView != null && aoeView.IsValid() && !aoeView.IsOwner())
             {
                 return;
             }
 
-            Character target = ((Component)collider).GetComponentInParent<Character>();
+            Character target = collider.GetComponentInParent<Character>();
             // Bosses are exempt unless the config allows them, and creatures without a
             // TamedGuildMob are ignored.
-            if (target != null && target.IsTamed() && (TameGuildWarsPlugin.ConfigAllowBossConfusion.Value == TameGuildWarsPlugin.Toggle.On || !target.IsBoss()) && ((Component)target).GetComponent<TamedGuildMob>() != null)
+            if (target != null && target.IsTamed() && (TameGuildWarsPlugin.ConfigAllowBossConfusion.Value == TameGuildWarsPlugin.Toggle.On || !target.IsBoss()) && target.GetComponent<TamedGuildMob>() != null)
             {
                 float confusion = Random.Range(minConfusion, maxConfusion);
                 float healthBasedConfusionResistance = GetHealthBasedConfusionResistance(target);
                 // Example: a roll of 60 against 0.25 resistance applies 60 * 0.75 = 45.
                 float appliedConfusion = confusion * (1f - healthBasedConfusionResistance);
-                ZNetView targetView = ((Component)target).GetComponent<ZNetView>();
+                ZNetView targetView = target.GetComponent<ZNetView>();
                 if (targetView != null && targetView.IsValid())
                 {
-                    targetView.InvokeRPC(ZNetView.Everybody, "RPC_TGW_AddConfusion", new object[1] { appliedConfusion });
+                    targetView.InvokeRPC(ZNetView.Everybody, "RPC_TGW_AddConfusion", appliedConfusion);
                 }
             }
         }
@@ -651,8 +651,8 @@ namespace TameGuildWars
         [HarmonyPostfix]
         private static void AdjustGuildObedience(ItemDrop item, Tameable __instance)
         {
-            TamedGuildMob component = ((Component)__instance).GetComponent<TamedGuildMob>();
-            if (!(component != null) || !item.m_itemData.m_customData.TryGetValue("TGW_Guild", out var value))
+            TamedGuildMob component = __instance.GetComponent<TamedGuildMob>();
+            if (component == null || !item.m_itemData.m_customData.TryGetValue("TGW_Guild", out var value))
             {
                 return;
             }
@@ -678,7 +678,7 @@ namespace TameGuildWars
 
                 Player feeder = Player.GetAllPlayers().Find((Player c) => plrID == c.GetPlayerID());
                 // This repeats MaxConsumeGuildDist as a literal.
-                if (feeder == null || !(Vector3.Distance(((Component)feeder).transform.position, ((Component)character).transform.position) <= 30f))
+                if (feeder == null || !(Vector3.Distance(feeder.transform.position, character.transform.position) <= 30f))
                 {
                     return;
                 }
@@ -690,7 +690,7 @@ namespace TameGuildWars
                 }
                 else if (!sameGuild)
                 {
-                    __instance.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_ObedienceDrop", new object[0]);
+                    __instance.m_nview.InvokeRPC(ZNetView.Everybody, "RPC_ObedienceDrop");
                 }
             }
         }
