@@ -523,8 +523,8 @@ public static class GuildUtils
         // Lowercased to match BuildAllyKey. The returned names are the lowercased suffixes, not
         // the original guild names.
         var prefix = $"tgw_ally_{myGuild.Trim().ToLowerInvariant()}_";
-        var allines = TameGuildWarsPlugin.SyncedAllies.Value.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries);
-        foreach (var line in allines)
+        var allLines = TameGuildWarsPlugin.SyncedAllies.Value.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries);
+        foreach (var line in allLines)
         {
             var trimmed = line.Trim();
             if (trimmed.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))

@@ -76,16 +76,16 @@ public static class MonsterAIPatches
 			{
 				// Without the component the target field and alert state are reset by reflection
 				// so the ghost is dropped anyway.
-				Traverse val = Traverse.Create(__instance);
-				val.Field("m_targetCreature").SetValue(null);
-				val.Method("SetAlerted", new object[] { false }).GetValue();
+				Traverse traverse = Traverse.Create(__instance);
+				traverse.Field("m_targetCreature").SetValue(null);
+				traverse.Method("SetAlerted", new object[] { false }).GetValue();
 			}
 		}
-		TamedGuildMob component2 = __instance.GetComponent<TamedGuildMob>();
-		if (component2 != null)
+		TamedGuildMob tamedGuildMob = __instance.GetComponent<TamedGuildMob>();
+		if (tamedGuildMob != null)
 		{
-			component2.UpdateSwarmAggro(dt);
-			component2.UpdateStanceBehavior(dt);
+			tamedGuildMob.UpdateSwarmAggro(dt);
+			tamedGuildMob.UpdateStanceBehavior(dt);
 		}
 		// Always returns true: the vanilla update still runs after swarm and stance handling.
 		return true;

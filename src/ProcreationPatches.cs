@@ -16,7 +16,7 @@ public static class ProcreationPatches
 		/// Returns the child unchanged so the stack value left by Instantiate stays intact for the
 		/// original code.
 		/// </summary>
-		private static GameObject OnCreateChild(GameObject child, Procreation _proc)
+		private static GameObject OnCreateChild(GameObject child, Procreation procreation)
 		{
 			Character character;
 			if (!child.TryGetComponent<Character>(out character))
@@ -24,7 +24,7 @@ public static class ProcreationPatches
 				return child;
 			}
 			TamedGuildMob tameGuildMob;
-			if (!_proc.gameObject.TryGetComponent<TamedGuildMob>(out tameGuildMob))
+			if (!procreation.gameObject.TryGetComponent<TamedGuildMob>(out tameGuildMob))
 			{
 				return child;
 			}
@@ -42,7 +42,7 @@ public static class ProcreationPatches
 		private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 		{
 			MethodInfo procreationHook = AccessTools.DeclaredMethod(typeof(InterceptProcreationAddGuild), "OnCreateChild");
-			MethodInfo methodInfo = typeof(UnityEngine.Object).GetMethods().First(m => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
+			MethodInfo instantiator = typeof(UnityEngine.Object).GetMethods().First(m => m.Name == "Instantiate" && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3) && m.GetParameters()[2].ParameterType == typeof(Quaternion) && m.ContainsGenericParameters)
 				.MakeGenericMethod(typeof(GameObject));
 			List<CodeInstruction> list = new List<CodeInstruction>(instructions);
 			// Only the first Instantiate call is hooked, so a second spawn in Procreate is not
@@ -50,7 +50,7 @@ public static class ProcreationPatches
 			bool setProcHook = true;
 			for (int i = 0; i < list.Count; i++)
 			{
-				if (setProcHook && list[i].opcode == OpCodes.Call && list[i].OperandIs(methodInfo))
+				if (setProcHook && list[i].opcode == OpCodes.Call && list[i].OperandIs(instantiator))
 				{
 					yield return list[i];
 					yield return new CodeInstruction(OpCodes.Ldarg_0);
@@ -116,21 +116,21 @@ public static class ProcreationPatches
 	{
 		private static GameObject OnEggGrowup(GameObject adult, EggGrow growup)
 		{
-			Character component = adult.GetComponent<Character>();
-			if (component == null)
+			Character character = adult.GetComponent<Character>();
+			if (character == null)
 			{
 				return adult;
 			}
 			// The hatchling copies the egg's tamed flag before the component is added.
-			component.SetTamed(growup.m_tamed);
-			if (!adult.TryGetComponent<TamedGuildMob>(out TamedGuildMob component2))
+			character.SetTamed(growup.m_tamed);
+			if (!adult.TryGetComponent<TamedGuildMob>(out TamedGuildMob tamedGuildMob))
 			{
-				component2 = adult.AddComponent<TamedGuildMob>();
+				tamedGuildMob = adult.AddComponent<TamedGuildMob>();
 			}
 			// Only growing hatchlings without a tamer start the egg flow; a set TamerID is kept.
-			if (adult.GetComponent<Growup>() != null && component2.TamerID == 0L)
+			if (adult.GetComponent<Growup>() != null && tamedGuildMob.TamerID == 0L)
 			{
-				component2.EggStart(growup);
+				tamedGuildMob.EggStart(growup);
 			}
 			return adult;
 		}

@@ -1122,7 +1122,7 @@ namespace TameGuildWars {
 
                 if (nearestWard != null) {
                     // Calculate a point running in a circular path around the ward!
-                    float raidus = nearestWard.m_radius;
+                    float radius = nearestWard.m_radius;
                     
                     // Check if we are overdue for a patrol point (not moving) or reached the old point
                     float distToOldPoint = Vector3.Distance(transform.position, _currentWardPatrolPoint);
@@ -1142,9 +1142,9 @@ namespace TameGuildWars {
 
                         float rad = _wardPatrolAngle * Mathf.Deg2Rad;
                         _currentWardPatrolPoint = nearestWard.transform.position + new Vector3(
-                            Mathf.Cos(rad) * raidus,
+                            Mathf.Cos(rad) * radius,
                             0f,
-                            Mathf.Sin(rad) * raidus
+                            Mathf.Sin(rad) * radius
                         );
 
                         // The point is placed at ground height when the zone system can find solid
@@ -1321,23 +1321,23 @@ namespace TameGuildWars {
             }
             TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo($"Creature:{this.name}, Guild:{GuildName}, loc:{this.transform.position}, obedience:{Obedience}");
             List<Player> allPlayers = Player.GetAllPlayers();
-            Player NonGuildTamer = null;
+            Player nearestTamer = null;
             float closestGuildDistance = 999999f;
-            float mindDistance = 20f;
+            float maxDistance = 20f;
             Vector3 position = transform.position;
             bool creatureIsGuildless = string.IsNullOrEmpty(GuildName);
-            foreach (Player allPlayer in allPlayers) {
-                float num2 = Vector3.Distance(allPlayer.transform.position, position);
-                if (num2 < closestGuildDistance) {
+            foreach (Player player in allPlayers) {
+                float distance = Vector3.Distance(player.transform.position, position);
+                if (distance < closestGuildDistance) {
                     // Only players within 20 units are considered. A creature with no guild
                     // accepts any player; a guild creature needs a player from the same guild.
-                    if (num2 < mindDistance && !(!creatureIsGuildless && !IsSameGuild(GuildUtils.GetPlayerGuildName(allPlayer)))) {
-                        NonGuildTamer = allPlayer;
-                        closestGuildDistance = num2;
+                    if (distance < maxDistance && (creatureIsGuildless || IsSameGuild(GuildUtils.GetPlayerGuildName(player)))) {
+                        nearestTamer = player;
+                        closestGuildDistance = distance;
                     }
                 }
             }
-            if (NonGuildTamer == null) {
+            if (nearestTamer == null) {
                 TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo("No guild member in range");
                 if (GetComponent<Growup>() != null) {
                     // Growing creatures try again every 10 seconds until a tamer is in range.
@@ -1348,12 +1348,12 @@ namespace TameGuildWars {
                 }
                 return false;
             }
-            TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo($"Nearest tamer is {NonGuildTamer.m_name} and is {closestGuildDistance} away");
+            TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo($"Nearest tamer is {nearestTamer.m_name} and is {closestGuildDistance} away");
             float curObed = Obedience;
             // Obedience is set to zero for the claim so TryClaim's ownership check passes, then
             // restored, because TryClaim would otherwise set it to full.
             Obedience = 0;
-            if (TryClaim(NonGuildTamer, GuildUtils.GetPlayerGuildName(NonGuildTamer))) {
+            if (TryClaim(nearestTamer, GuildUtils.GetPlayerGuildName(nearestTamer))) {
                 Obedience = curObed;
                 return true;
             }
@@ -1373,20 +1373,20 @@ namespace TameGuildWars {
         public void RestoreMobdata(string payload)
         {
           
-          string[] strArray = payload.Split(':');
+          string[] fields = payload.Split(':');
           // A missing or unreadable obedience becomes 0. Missing later fields keep their current
           // values.
-          if (strArray.Length > 0 && float.TryParse(strArray[0],out var val))
-              Obedience = val;
+          if (fields.Length > 0 && float.TryParse(fields[0],out var obedience))
+              Obedience = obedience;
           else
               Obedience = 0.0f;
-          if (strArray.Length > 1)
-              GuildName = strArray[1];
-          if (strArray.Length > 2)
-              TamerName = strArray[2];
-          if (strArray.Length > 3 && long.TryParse(strArray[3], out var tamerId))
+          if (fields.Length > 1)
+              GuildName = fields[1];
+          if (fields.Length > 2)
+              TamerName = fields[2];
+          if (fields.Length > 3 && long.TryParse(fields[3], out var tamerId))
               TamerID = tamerId;
-          if (strArray.Length > 4 && float.TryParse(strArray[4], out var confusionVal))
+          if (fields.Length > 4 && float.TryParse(fields[4], out var confusionVal))
               Confusion = confusionVal;
         }
     }

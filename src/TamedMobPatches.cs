@@ -472,11 +472,11 @@ namespace TameGuildWars
 
             long playerID = player.GetPlayerID();
             long lowestId = playerID;
-            foreach (Player allPlayer in Player.GetAllPlayers())
+            foreach (Player otherPlayer in Player.GetAllPlayers())
             {
-                if (allPlayer != null && string.Equals(GuildUtils.GetPlayerGuildName(allPlayer), guildName, global::System.StringComparison.OrdinalIgnoreCase))
+                if (otherPlayer != null && string.Equals(GuildUtils.GetPlayerGuildName(otherPlayer), guildName, global::System.StringComparison.OrdinalIgnoreCase))
                 {
-                    long otherId = allPlayer.GetPlayerID();
+                    long otherId = otherPlayer.GetPlayerID();
                     if (otherId != 0L && otherId < lowestId)
                     {
                         lowestId = otherId;
@@ -671,12 +671,12 @@ namespace TameGuildWars
             if (!(obedience > 0f && sameGuild))
             {
                 Character character = __instance.m_character;
-                if (!long.TryParse(parts[1], out var plrID))
+                if (!long.TryParse(parts[1], out var feederId))
                 {
                     return;
                 }
 
-                Player feeder = Player.GetAllPlayers().Find((Player c) => plrID == c.GetPlayerID());
+                Player feeder = Player.GetAllPlayers().Find(c => feederId == c.GetPlayerID());
                 // This repeats MaxConsumeGuildDist as a literal.
                 if (feeder == null || !(Vector3.Distance(feeder.transform.position, character.transform.position) <= 30f))
                 {
@@ -685,7 +685,7 @@ namespace TameGuildWars
 
                 if (obedience <= 0f)
                 {
-                    TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo($"plr {plrID} attempting change tamerID");
+                    TameGuildWarsPlugin.TameGuildWarsLogger.LogInfo($"plr {feederId} attempting change tamerID");
                     component.TryChangeTamer(feeder);
                 }
                 else if (!sameGuild)

@@ -129,7 +129,7 @@ namespace TameGuildWars
 
             string attackerGuild = "";
             string targetGuild = "";
-            bool xIsTamedOnly = false;
+            bool weaponIsTamedOnly = false;
 
             if (attackerIsActiveTgw)
                 attackerGuild = attackerTgwModComp.GuildName;
@@ -140,12 +140,12 @@ namespace TameGuildWars
             // A tamed-only weapon flips each result below: it can strike own or allied guilds and
             // cannot strike enemy guilds.
             if (weapon != null && weapon.m_shared.m_tamedOnly)
-                xIsTamedOnly = true;
+                weaponIsTamedOnly = true;
 
             if (targetIsActiveTgw)
             {
                 targetGuild = targetTgwModComp.GuildName;
-                if (string.IsNullOrEmpty(targetGuild) && xIsTamedOnly)
+                if (string.IsNullOrEmpty(targetGuild) && weaponIsTamedOnly)
                     return false;
             }
             else if (target.IsPlayer())
@@ -155,55 +155,55 @@ namespace TameGuildWars
 
             // Starts from vanilla, so pairs without guild data on both sides keep the game's own
             // answer.
-            bool isForced = vanillaResult;
+            bool isEnemy = vanillaResult;
 
             if (!string.IsNullOrEmpty(attackerGuild) && !string.IsNullOrEmpty(targetGuild))
             {
                 if (attackerGuild == targetGuild)
                 {
-                    isForced = xIsTamedOnly;
+                    isEnemy = weaponIsTamedOnly;
                 }
                 else if (GuildUtils.IsAlly(attackerGuild, targetGuild) || GuildUtils.IsAlly(targetGuild, attackerGuild))
                 {
-                    isForced = xIsTamedOnly;
+                    isEnemy = weaponIsTamedOnly;
                 }
                 else if (target.IsPlayer() && GuildUtils.IsAlly(attackerGuild, ((Player)target).GetPlayerName()))
                 {
-                    isForced = xIsTamedOnly;
+                    isEnemy = weaponIsTamedOnly;
                 }
                 else if (attacker.IsPlayer() && GuildUtils.IsAlly(targetGuild, ((Player)attacker).GetPlayerName()))
                 {
-                    isForced = xIsTamedOnly;
+                    isEnemy = weaponIsTamedOnly;
                 }
                 else
                 {
-                    isForced = !xIsTamedOnly;
+                    isEnemy = !weaponIsTamedOnly;
                 }
             }
             else if (attackerIsActiveTgw && target.IsPlayer() && string.IsNullOrEmpty(targetGuild))
             {
                 if (GuildUtils.IsAlly(attackerGuild, ((Player)target).GetPlayerName()))
                 {
-                    isForced = false;
+                    isEnemy = false;
                 }
                 else if (TameGuildWarsPlugin.ConfigHostileToNeutrals.Value == TameGuildWarsPlugin.Toggle.On)
-                    isForced = true;
+                    isEnemy = true;
                 else
-                    isForced = false;
+                    isEnemy = false;
             }
             else if (attacker.IsPlayer() && targetIsActiveTgw && string.IsNullOrEmpty(attackerGuild))
             {
                 if (GuildUtils.IsAlly(targetGuild, ((Player)attacker).GetPlayerName()))
                 {
-                    isForced = false;
+                    isEnemy = false;
                 }
                 else if (TameGuildWarsPlugin.ConfigHostileToNeutrals.Value == TameGuildWarsPlugin.Toggle.On)
-                    isForced = true;
+                    isEnemy = true;
             }
 
             // A Follow mob attacks only a target it already has, one aiming at it, or one aiming
             // at the character it follows.
-            if (isForced && attackerIsActiveTgw && attackerTgwModComp.Stance == GuildMobStance.Follow)
+            if (isEnemy && attackerIsActiveTgw && attackerTgwModComp.Stance == GuildMobStance.Follow)
             {
                 bool commanderAttacked = false;
                 if (attackerTgwModComp.MonsterAi.GetTargetCreature() == target) commanderAttacked = true;
@@ -224,10 +224,10 @@ namespace TameGuildWars
                         }
                     }
                 }
-                if (!commanderAttacked) isForced = false;
+                if (!commanderAttacked) isEnemy = false;
             }
 
-            return isForced;
+            return isEnemy;
         }
 
         public static bool IsPlayerGhost(Player player)
@@ -331,82 +331,78 @@ namespace TameGuildWars
             // hit lands on it; __state tells the postfix to restore it.
             if (__instance.m_tamed && attacker.IsPlayer())
             {
-                __instance.TryGetComponent(out TamedGuildMob mod2);
-                if (mod2 != null && mod2.Confusion > 50f)
+                if (mod != null && mod.Confusion > 50f)
                 {
                     __instance.m_tamed = false;
                     __state = true;
                 }
             }
 
-            // In this method "attackerGuild" is the guild of the character being hit, and
-            // "targetGuild" is the guild of whoever hit it.
-            string attackerGuild = "";
-            __instance.TryGetComponent(out TamedGuildMob tgwMod);
-            if (tgwMod != null)
+            string victimGuild = "";
+            if (mod != null)
             {
-                attackerGuild = tgwMod.GuildName;
+                victimGuild = mod.GuildName;
             }
             else if (__instance.IsPlayer())
             {
-                attackerGuild = GuildUtils.GetPlayerGuildName((Player)__instance);
+                victimGuild = GuildUtils.GetPlayerGuildName((Player)__instance);
             }
 
-            if (!string.IsNullOrEmpty(attackerGuild))
+            if (!string.IsNullOrEmpty(victimGuild))
             {
-                string targetGuild = "";
-                attacker.TryGetComponent(out TamedGuildMob tgwModAtk);
-                if (tgwModAtk != null)
+                string attackerGuild = "";
+                attacker.TryGetComponent(out TamedGuildMob attackerMod);
+                if (attackerMod != null)
                 {
-                    targetGuild = tgwModAtk.GuildName;
+                    attackerGuild = attackerMod.GuildName;
                 }
                 else if (attacker.IsPlayer())
                 {
-                    targetGuild = GuildUtils.GetPlayerGuildName((Player)attacker);
+                    attackerGuild = GuildUtils.GetPlayerGuildName((Player)attacker);
                 }
 
                 bool allianceBroken = false;
 
                 // Hitting a guild ally ends the alliance both ways and lets the hit through,
                 // unless a break grace period is active, in which case the hit is dropped.
-                if ((targetGuild != string.Empty) &&
-                    (GuildUtils.IsAlly(attackerGuild, targetGuild) || GuildUtils.IsAlly(targetGuild, attackerGuild)))
+                if ((attackerGuild != string.Empty) &&
+                    (GuildUtils.IsAlly(victimGuild, attackerGuild) || GuildUtils.IsAlly(attackerGuild, victimGuild)))
                 {
-                    if (GuildUtils.IsAllianceBreakGraceActive(attackerGuild, targetGuild) ||
-                        GuildUtils.IsAllianceBreakGraceActive(targetGuild, attackerGuild))
+                    if (GuildUtils.IsAllianceBreakGraceActive(victimGuild, attackerGuild) ||
+                        GuildUtils.IsAllianceBreakGraceActive(attackerGuild, victimGuild))
                     {
                         return false;
                     }
 
-                    GuildUtils.SetAlly(attackerGuild, targetGuild, false);
-                    GuildUtils.SetAlly(targetGuild, attackerGuild, false);
+                    GuildUtils.SetAlly(victimGuild, attackerGuild, false);
+                    GuildUtils.SetAlly(attackerGuild, victimGuild, false);
                     allianceBroken = true;
 
                     if (attacker.IsPlayer())
                     {
                         Player player = (Player)attacker;
-                        player.Message(MessageHud.MessageType.Center, "You have broken your guild's alliance with " + attackerGuild + "!");
+                        player.Message(MessageHud.MessageType.Center, "You have broken your guild's alliance with " + victimGuild + "!");
                         if (player == Player.m_localPlayer)
                         {
-                            TameGuildWarsPlugin.SendShoutChatInput("Guild " + targetGuild + " has broken their alliance with " + attackerGuild + "!");
+                            TameGuildWarsPlugin.SendShoutChatInput("Guild " + attackerGuild + " has broken their alliance with " + victimGuild + "!");
                         }
                     }
                 }
                 else if (attacker.IsPlayer())
                 {
-                    string playerTargetName = ((Player)attacker).GetPlayerName();
-                    if (GuildUtils.IsAlly(attackerGuild, playerTargetName))
+                    string attackerName = ((Player)attacker).GetPlayerName();
+                    if (GuildUtils.IsAlly(victimGuild, attackerName))
                     {
-                        if (GuildUtils.IsAllianceBreakGraceActive(attackerGuild, playerTargetName))
+                        if (GuildUtils.IsAllianceBreakGraceActive(victimGuild, attackerName))
                             return false;
 
-                        GuildUtils.SetAlly(attackerGuild, playerTargetName, false);
+                        GuildUtils.SetAlly(victimGuild, attackerName, false);
                         allianceBroken = true;
                         Player player = (Player)attacker;
-                        player.Message(MessageHud.MessageType.Center, "You have broken your alliance with " + attackerGuild + "!");
+                        player.Message(MessageHud.MessageType.Center, "You have broken your alliance with " + victimGuild + "!");
                         if (player == Player.m_localPlayer)
                         {
-                            TameGuildWarsPlugin.SendShoutChatInput("Player " + playerTargetName + " has broken their alliance with " + attackerGuild + "!");
+                            TameGuildWarsPlugin.SendShoutChatInput("Player " + attackerName + " has broken their alliance with " + victimGuild + "!");
                         }
                     }
                 }

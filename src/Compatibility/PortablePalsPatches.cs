@@ -26,17 +26,17 @@ namespace TameGuildWars.Compatibility
         /// </summary>
         public static void TryPatch(Harmony harmony)
         {
-            var self = AccessTools.TypeByName("PortablePals.API");
-            if (self == null)
+            var apiType = AccessTools.TypeByName("PortablePals.API");
+            if (apiType == null)
             {
                 return;
             }
 
-            var saveDataMethod = AccessTools.Method(self, "SaveDataToPalStone",
+            var saveDataMethod = AccessTools.Method(apiType, "SaveDataToPalStone",
                 new Type[] { typeof(Character), typeof(Dictionary<string, string>) });
-            var releaseCreatureMethod = AccessTools.Method(self, "ReleaseCreature_PostAwake",
+            var releaseCreatureMethod = AccessTools.Method(apiType, "ReleaseCreature_PostAwake",
                 new Type[] { typeof(Character), typeof(Dictionary<string, string>) });
-            var canCaptureMethod = AccessTools.Method(self, "CanCapture",
+            var canCaptureMethod = AccessTools.Method(apiType, "CanCapture",
                 new Type[] { typeof(Character), typeof(Player) });
 
             // Save and release are patched as a pair. Patching only one would store guild data
@@ -52,7 +52,7 @@ namespace TameGuildWars.Compatibility
 
             harmony.Patch(
                 original: releaseCreatureMethod,
-                postfix: new HarmonyMethod(typeof(PortablePalsPatches), nameof(SaveMobData)));
+                postfix: new HarmonyMethod(typeof(PortablePalsPatches), nameof(ReleaseCreaturePostfix)));
             harmony.Patch(
                 original: canCaptureMethod,
                 postfix: new HarmonyMethod(typeof(PortablePalsPatches), nameof(CanCaptureGuild)));
@@ -85,11 +85,11 @@ namespace TameGuildWars.Compatibility
             {
                 __result = false;
                 player.Message(type: MessageHud.MessageType.Center,
-                    msg: $"Cannot capture another guilds creatures.");
+                    msg: "Cannot capture another guilds creatures.");
             }
         }
 
-        public static void SaveMobData(Character character, Dictionary<string, string> customData)
+        public static void ReleaseCreaturePostfix(Character character, Dictionary<string, string> customData)
         {
             if (!character.TryGetComponent<TamedGuildMob>(out var mob))
             {
