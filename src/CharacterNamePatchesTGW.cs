@@ -23,8 +23,7 @@ namespace TameGuildWars
             TamedGuildMob component = __instance.GetComponent<TamedGuildMob>();
             if (component != null)
             {
-                string guildName = component.GuildName;
-                guildName = TamedMobPatches.SanitizeGuildText(guildName);
+                string guildName = TamedMobPatches.SanitizeGuildText(component.GuildName);
 
                 string prefix = "";
                 if (!string.IsNullOrEmpty(guildName))

@@ -377,7 +377,7 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
 
         try
         {
-            TameGuildWarsLogger.LogDebug($"ReadAlliesValues called");
+            TameGuildWarsLogger.LogDebug("ReadAlliesValues called");
 
             var allies = File.ReadAllText(file);
             SyncedAllies.Value = allies;
@@ -397,7 +397,7 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
 
         try
         {
-            TameGuildWarsLogger.LogDebug($"ReadConfigValues called");
+            TameGuildWarsLogger.LogDebug("ReadConfigValues called");
             Config.Reload();
         }
         catch
@@ -703,9 +703,8 @@ public class TameGuildWarsPlugin : BaseUnityPlugin
             return;
         }
 
-        bool isTargetPlayer = false;
         IEnumerable<string> localTargets = GuildUtils.GetLocalPlayerAllyRequestTargets(player);
-        isTargetPlayer = localTargets.Any(target => string.Equals(target, requestedTarget, StringComparison.OrdinalIgnoreCase) ||
+        bool isTargetPlayer = localTargets.Any(target => string.Equals(target, requestedTarget, StringComparison.OrdinalIgnoreCase) ||
                                                     string.Equals(target, requesterGuild, StringComparison.OrdinalIgnoreCase));
 
         string playerGuild = GuildUtils.GetPlayerGuildName(player);

@@ -1364,10 +1364,9 @@ namespace TameGuildWars {
         }
 
         public string getGuildMobData() {
-            string str1 = this.Obedience.ToString() + ":";
             // The fields are joined with ':' in the order obedience, guild, tamer name, tamer id,
             // confusion. A ':' inside a name shifts every later field when it is read back.
-            return string.Concat(string.Concat(string.Concat(string.Concat(str1 + (this.GuildName) + ":", this.TamerName), ":"), this.TamerID.ToString(), ":"), Confusion.ToString());
+            return $"{Obedience}:{GuildName}:{TamerName}:{TamerID}:{Confusion}";
         }
 
         public void RestoreMobdata(string payload)

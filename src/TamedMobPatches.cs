@@ -13,8 +13,7 @@ namespace TameGuildWars
     public static class TamedMobPatches
     {
         /// <summary>
-        /// Item custom-data key holding "guild:playerId" while an item is being dropped. The drop
-        /// patches below spell the key out as a literal, so both must change together.
+        /// Item custom-data key holding "guild:playerId" while an item is being dropped.
         /// </summary>
         private const string ZdoItemDropGuild = "TGW_Guild";
 
@@ -391,8 +390,7 @@ namespace TameGuildWars
         [HarmonyPatch(typeof(Character), "OnDeath")]
         public static void OnDeathPostfix(Character __instance)
         {
-            TameGuildWarsPlugin.Toggle configDeathNotifications = TameGuildWarsPlugin.ConfigDeathNotifications.Value;
-            if (configDeathNotifications == TameGuildWarsPlugin.Toggle.Off)
+            if (TameGuildWarsPlugin.ConfigDeathNotifications.Value == TameGuildWarsPlugin.Toggle.Off)
             {
                 return;
             }
@@ -624,8 +622,8 @@ namespace TameGuildWars
             string playerGuildName = GuildUtils.GetPlayerGuildName(player);
             if (!string.IsNullOrEmpty(playerGuildName))
             {
-                item.m_customData.Remove("TGW_Guild");
-                item.m_customData.Add("TGW_Guild", playerGuildName + ":" + player.GetPlayerID());
+                item.m_customData.Remove(ZdoItemDropGuild);
+                item.m_customData.Add(ZdoItemDropGuild, playerGuildName + ":" + player.GetPlayerID());
             }
         }
 
@@ -638,7 +636,7 @@ namespace TameGuildWars
         {
             if (__result)
             {
-                item.m_customData.Remove("TGW_Guild");
+                item.m_customData.Remove(ZdoItemDropGuild);
             }
         }
 
@@ -652,7 +650,7 @@ namespace TameGuildWars
         private static void AdjustGuildObedience(ItemDrop item, Tameable __instance)
         {
             TamedGuildMob component = __instance.GetComponent<TamedGuildMob>();
-            if (component == null || !item.m_itemData.m_customData.TryGetValue("TGW_Guild", out var value))
+            if (component == null || !item.m_itemData.m_customData.TryGetValue(ZdoItemDropGuild, out var value))
             {
                 return;
             }
@@ -677,8 +675,7 @@ namespace TameGuildWars
                 }
 
                 Player feeder = Player.GetAllPlayers().Find(c => feederId == c.GetPlayerID());
-                // This repeats MaxConsumeGuildDist as a literal.
-                if (feeder == null || !(Vector3.Distance(feeder.transform.position, character.transform.position) <= 30f))
+                if (feeder == null || !(Vector3.Distance(feeder.transform.position, character.transform.position) <= MaxConsumeGuildDist))
                 {
                     return;
                 }
